@@ -1,0 +1,5 @@
+using Cyriren.SearchEngine.Api;
+
+namespace Cyriren.SearchEngine.PgBlob;
+
+public sealed record PgBlobStoredDocument(Document Document,DateTime LastUpdateTime);
