@@ -40,6 +40,10 @@ public sealed record PgBlobOptions : ISearchEngineOptions
     public TimeSpan StatisticsFlushInterval { get; init; } = TimeSpan.FromMinutes(30);
     public int StatisticsTimingSampleEvery { get; init; } = 128;
     internal Action<string>? FaultPoint { get; init; }
+    /// <summary>Width of an access partition in document ids.</summary>
+    internal const int DocumentPartitionSize = AccessDocuments.PartitionSize;
+    /// <summary>Largest number of ids sent in one query parameter.</summary>
+    internal int MaximumQueryItems { get; init; } = 10_000;
     /// <summary>
     /// Internal, so statistics timing can be driven by a clock other than the system one.
     /// </summary>

@@ -19,8 +19,8 @@ namespace Cyriren.SearchEngine.PgBlob;
 
 public sealed partial class PgBlobProvider : Cyriren.SearchEngine.Api.ISearchEngine, IAsyncDisposable
 {
-    private async Task<int[]> PageAsync(ReadSession s, HashSet<Guid> profile, SearchRequest request)
-    { var v = await Visible(s, profile); var r = await Evaluate(s, Query.Parse(request.QueryExpression), profile, v, 0); return request.SortTokenName is null ? r.Ids().Skip(request.StartIndex).Take(request.Count).ToArray() : await SortedDocuments(s, r, profile, request); }
+    private async Task<int[]> PageAsync(ReadSession s, HashSet<Guid> profile, SearchDocumentsRequest request)
+    { var v = await SearchVisibileSet(s, profile); var r = await EvaluateCore(s, Query.Parse(request.QueryExpression), profile, v, 0); return request.SortTokenName is null ? r.Ids().Skip(request.StartIndex).Take(request.Count).ToArray() : await SortedDocumentsAsync(s, r, profile, request); }
 
     private int[] DocumentPageIds(ReadSession session, DocumentPage page)
     {
@@ -49,6 +49,44 @@ public sealed partial class PgBlobProvider : Cyriren.SearchEngine.Api.ISearchEng
             var cached = new CachedDocument(s.Head.Revision, document with { Bindings = captured });
             _cache.SetVersioned(ProjectionCacheKey(s, scope, document.Id), cached, cached.Bytes + 64L, s.Head.Revision);
         }
+    }
+
+    /// <summary>
+    /// Projects the given documents in their given order with the tokens of the requested fields that
+    /// the profile may see; documents the profile may not see are left out.
+    /// </summary>
+    private async Task<DocumentInfo[]> Documents(ReadSession s, int[] ids, HashSet<Guid> profile, string[]? tokensToReturn, bool withTerms)
+    {
+        var visible = await SearchVisibileSet(s, profile);
+        var fields = (tokensToReturn ?? []).Select(n => FieldIndex(s, Name(n))).Where(f => f >= 0).ToHashSet();
+        var scope = string.Join(',', fields.Order());
+        var selected = new Dictionary<int, ProjectedDocument>();
+        var rows = new Dictionary<int, StoredDocument>();
+        foreach (var id in ids.Where(visible.Contains))
+        {
+            // A warmed document ("*" scope) holds every binding and serves any field set.
+            var cached = _cache.Get<CachedDocument>(ProjectionCacheKey(s, scope, id)) ?? _cache.Get<CachedDocument>(ProjectionCacheKey(s, "*", id));
+            if (cached?.Revision == s.Head.Revision) AddProjectedDocument(s, profile, fields, selected, scope, cached.Document);
+            else rows[id] = null!;
+        }
+        if (rows.Count > 0)
+        {
+            await using (var command = Command(s.Connection, s.Transaction, "select id,uid,updated,holders from search_engine_blob.documents where index_id=@i and id=any(@ids)", ("i", s.Head.Id), ("ids", rows.Keys.ToArray())))
+            await using (var reader = await command.ExecuteReaderAsync(s.Cancellation))
+                while (await reader.ReadAsync(s.Cancellation))
+                {
+                    var document = new StoredDocument(reader.GetInt32(0), reader.GetGuid(1), reader.GetDateTime(2), reader.GetFieldValue<Guid[]>(3), []);
+                    s.Reserve(document.Bytes, nameof(Documents));
+                    rows[document.Id] = document;
+                }
+            await foreach (var (id, bindings) in ReadMany(s, rows.Keys.Where(id => rows[id] is not null).ToArray(), fields))
+                AddProjectedDocument(s, profile, fields, selected, scope, rows[id] with { Bindings = bindings }, true);
+            // Documents without a binding of the requested fields still come back, with no tokens.
+            foreach (var document in rows.Values)
+                if (document is not null && !selected.ContainsKey(document.Id)) AddProjectedDocument(s, profile, fields, selected, scope, document, true);
+        }
+        var values = await TokensAsync(s, selected.Values.SelectMany(d => d.Tokens), withTerms);
+        return [.. ids.Where(selected.ContainsKey).Select(id => ProjectedDocumentInfo(selected, values, withTerms, id))];
     }
 
     private static DocumentInfo ProjectedDocumentInfo(Dictionary<int, ProjectedDocument> selected, Dictionary<int, TokenInfo> values, bool full, int id) => new()

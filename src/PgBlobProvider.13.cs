@@ -69,7 +69,7 @@ public sealed partial class PgBlobProvider
         bool overCapacity = false;
         try
         {
-            counters.Warmed += await Read(indexName, s => ReadWarmupDocumentsAsync(s, ids), ct, "WarmupWorkingSet");
+            counters.Warmed += await Read(indexName, s => WarmupWorkingSet(s, ids, admission), ct, "WarmupWorkingSet");
         }
         catch (PgBlobCapacityException) { overCapacity = true; }
         if (!overCapacity) return;

@@ -1,4 +1,3 @@
-using QueryTrace;
 namespace Cyriren.SearchEngine.PgBlob;
 using System.Security.Cryptography;
 using System.Buffers.Binary;
@@ -16,7 +15,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
     /// revision, reserving session memory per row. Returns the number of documents warmed, or zero
     /// once admission stops.
     /// </summary>
-    async Task<int> WarmupWorkingSet(ReadSession s, int[] ids, StorageAdmission admission)
+    async Task<int> WarmupWorkingSet(ReadSession s, int[] ids, BoundedCache.WarmupAdmission admission)
     {
         var old = new Dictionary<int, StoredDocument>();
 #pragma warning disable CA2100
@@ -28,7 +27,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
             await using var r = await c.ExecuteReaderAsync(s.Cancellation);
             while(await r.ReadAsync(s.Cancellation)){var d=new StoredDocument(r.GetInt32(0),r.GetGuid(1),r.GetDateTime(2),r.GetFieldValue<Guid[]>(3),[],false);s.Reserve(d.Bytes+64,nameof(WarmupWorkingSet));old.Add(d.Id,d);}
         }
-        await using(var rows=ReadBindings(s,old.Keys,null))
+        await using(var rows=ReadMany(s,old.Keys,null).GetAsyncEnumerator(s.Cancellation))
             while (await rows.MoveNextAsync())
             {
                 var (id,b)=rows.Current;
@@ -40,7 +39,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         foreach(var d in old.Values){var cached=new CachedDocument(s.Head.Revision,d);_cache.SetVersioned($"{s.Head.Id}:document:*:{d.Id}",cached,cached.Bytes+64,s.Head.Revision);}
         // Documents are already cached here; only token loading is skipped.
         if (admission.Stopped) return 0;
-        await TokenValues(s,old.Values.SelectMany(d=>d.Bindings.Select(b=>b.Token)),false);
+        await TokensAsync(s,old.Values.SelectMany(d=>d.Bindings.Select(b=>b.Token)),false);
         return admission.Stopped?0:old.Count;
     }
 }

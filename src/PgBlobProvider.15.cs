@@ -6,7 +6,7 @@ public sealed partial class PgBlobProvider : Api.ISearchEngine, IAsyncDisposable
 {
     #region provider methods
     // batch weights return field->token->weight for the pattern, served from the cache where present. Dense fields match the whole pattern exactly instead of by prefix.
-    public async Task<Dictionary<int, Dictionary<int, int>>> CountTermDocsAsync(ReadSession s, string pattern, IEnumerable<int> fields)
+    private async Task<Dictionary<int, Dictionary<int, int>>> CountTermDocsAsync(ReadSession s, string pattern, IEnumerable<int> fields)
     {
         using var stage = s.Trace?.Measure(QueryStage.TokenLookup);
         var lower = pattern.ToLowerInvariant();

@@ -30,7 +30,7 @@ static IEnumerable<Posting> CandidateRows(PostingBlock block,int[] ids,int[]? or
 /// At most 2048 candidates, reading each document's bindings is used instead of scanning whole
 /// posting blocks.
 /// </summary>
-async Task<int[]> CandidateSortAsync(ReadSession s,int field,int candidateCount,DocSet docs,bool incremental,HashSet<Guid> profile,Dictionary<int,TokenBinding[]> pending,SearchDocumentsRequest request){if(!incremental)Interlocked.Increment(ref _candidateSortPlans);var byToken=new Dictionary<int,List<int>>();if(field>=0){if(candidateCount<=2048){Interlocked.Increment(ref _selectiveSorts);await foreach(var (docId,hits) in ReadBindings(s,docs.Ids(),new HashSet<int>{field}))foreach(var h in hits){s.SortRowsExamined++;if(h.Field==field&&Allowed(h.Holders,profile,s))Add(h.Token,docId);}}else{
+async Task<int[]> CandidateSortAsync(ReadSession s,int field,int candidateCount,DocSet docs,bool incremental,HashSet<Guid> profile,Dictionary<int,TokenBinding[]> pending,SearchDocumentsRequest request){if(!incremental)Interlocked.Increment(ref _candidateSortPlans);var byToken=new Dictionary<int,List<int>>();if(field>=0){if(candidateCount<=2048){Interlocked.Increment(ref _selectiveSorts);await foreach(var (docId,hits) in ReadMany(s,docs.Ids(),new HashSet<int>{field}))foreach(var h in hits){s.SortRowsExamined++;if(h.Field==field&&Allowed(h.Holders,profile,s))Add(h.Token,docId);}}else{
 // The id list is materialised only when candidates are under a quarter of all documents and fit
 // the workspace budget. Per block, probing costs about (ids in range) times log2(rows), e.g. 10
 // ids against 1024 rows gives 110, fewer than 1024, so probing beats a full scan.

@@ -13,10 +13,10 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
  private async Task<TokenInfo[]> FindTokensCore(ReadSession s,Guid[] holders,string? filter,string? pattern,TokensRequest[] requests){
   using var trace=s.Trace?.Measure(QueryStage.Aggregation);
   if(requests.Length==0)return Array.Empty<TokenInfo>();
-  var profile=await Profile(s,holders,true);
-  var visible=await Visible(s,profile);
+  var profile=await ResolveAccessProfile(s,holders,true);
+  var visible=await SearchVisibileSet(s,profile);
   var query=Query.Parse(filter);
-  var docs=await Evaluate(s,query,profile,visible,0);
+  var docs=await EvaluateCore(s,query,profile,visible,0);
   var fields=requests.Select(r=>Array.IndexOf(s.Head.Fields,Name(r.TokenName))).Where(f=>f>=0).ToHashSet();
   var bindings=Array.Empty<TokenBinding>();
   // Only an unfiltered query brings in bindings, which add tokens held by a visible binding even
@@ -24,7 +24,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
   if(query is null or AllwaysQuery){
    await using var cmd=Command(s.Connection,s.Transaction,"select id from search_engine_blob.documents where index_id=@i and uid='00000000-0000-0000-0000-000000000000'::uuid and holders && @holders",new (string,object)[]{("i",s.Head.Id),("holders",profile.ToArray())});
    if(await cmd.ExecuteScalarAsync(s.Cancellation) is int id){
-    await foreach(var entry in ReadBindings(s,new u<int>(id),fields)){
+    await foreach(var entry in ReadMany(s,[id],fields)){
      var found=entry.Item2;
      s.Reserve(BindingsBytes(found),nameof(FindTokensCore));
      bindings=found;
@@ -32,7 +32,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
    }
   }
   var result=new List<(int Token,int Count)>();
-  var batchWeights=pattern!=null&&s.Head.TermsReady?await BatchTermWeights(s,fields,pattern):null;
+  var batchWeights=pattern!=null&&s.Head.TermsReady?await CountTermDocsAsync(s,pattern,fields):null;
   // Up to 2048 documents, counts for every field are built once from the documents themselves;
   // above that, each field is counted on its own.
   var counts=docs.Count<=2048?await CountsFromDocuments(s,docs,profile,fields,batchWeights):null;
@@ -44,7 +44,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
    if(field<0)continue;
    // A null weights map means no pattern was given; an empty map means the pattern matched no
    // value of this field, so the field adds nothing.
-   Dictionary<int,int>? weights=pattern==null?null:(batchWeights?.GetValueOrDefault(field)??await TermWeights(s,field,pattern));
+   Dictionary<int,int>? weights=pattern==null?null:(batchWeights?.GetValueOrDefault(field)??await TermWeightsAsync(s,pattern,field));
    if(weights!=null&&weights.Count==0){
     if(batchWeights==null)s.Release(128L);
     continue;
@@ -65,7 +65,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
    if(request.SortField==TokenSortField.Best){
     ordered=BestStatistics(s,tokenCounts,weights,request);
    }else if(weights==null&&tokenCounts.Count>Math.Max(131072,s.Head.NextDoc/4)){
-    ordered=await OrderedTokenValues(s,field,tokenCounts,request);
+    ordered=await OrderedTokens(request,s,field,tokenCounts);
    }else{
     var found=new List<int>();
     var column=SortColumn(request.SortField);
@@ -89,7 +89,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
    if(counts==null)s.Release(tokenCounts.Bytes);
    if(weights!=null&&batchWeights==null)s.Release(128L+weights.Count*48L);
   }
-  var values=await TokenValues(s,result.Select(t=>t.Token),false);
-  return result.Select(t=>values[t.Token]).ToArray();
+  var values=await TokensAsync(s,result.Select(t=>t.Token),false);
+  return result.Select(t=>CopyDepthToken(values,t)).ToArray();
  }
 }

@@ -12,6 +12,20 @@ namespace Cyriren.SearchEngine.PgBlob;
 
 public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 {
+    /// <summary>One access flush: its estimated bytes and, per holder and access partition, the local ids added and removed.</summary>
+    private struct AccessWork
+    {
+        public long bytes;
+        public Dictionary<(Guid, int), AccessDelta> deltas;
+    }
+
+    private static void TrackAccessChange(Guid holder, int document, bool added, ref AccessWork work)
+    {
+        var key = (holder, document / AccessDocuments.PartitionSize);
+        if (!work.deltas.TryGetValue(key, out var delta)) work.deltas[key] = delta = new AccessDelta();
+        (added ? delta.Added : delta.Removed).Add(document % AccessDocuments.PartitionSize);
+    }
+
     private async Task<bool> FlushAccessAsync(string indexName, CancellationToken ct)
     {
         AccessWork work = default;

@@ -184,7 +184,7 @@ with deleted as (
         var report = await MaintainCore(request, cancellationToken);
         // Demand is flushed again only when maintenance queued more of it, which avoids a second
         // round trip.
-        if (_options.TrackDocumentDemand && _demand.Statistics.Queued > 0)
+        if (_options.TrackDocumentDemand && _demand.Statistics.Current > 0)
             await FlushDocumentDemandAsync(cancellationToken);
         if (_options.CollectStatistics)
         {
@@ -221,7 +221,7 @@ with deleted as (
         var watch = Stopwatch.StartNew();
         var before = await MaintenanceState(name, cancellationToken);
         progress?.Invoke("Сбрасываю накопленные изменения токенов и прав ограниченными порциями…");
-        await FlushUntilIdleAsync(name, maximumPasses, cancellationToken);
+        await MaintainAsync(name, options, cancellationToken);
         if (!before.TermsReady)
         {
             progress?.Invoke("Строю отсутствующий индекс термов…");
@@ -247,7 +247,7 @@ with deleted as (
         }
         // A second flush drains anything queued while compaction or repacking ran, so the
         // after-state and ANALYZE reflect a settled index.
-        await FlushUntilIdleAsync(name, maximumPasses, cancellationToken);
+        await MaintainAsync(name, options, cancellationToken);
         progress?.Invoke("Обновляю статистику PostgreSQL…");
         await AnalyzeAsync(cancellationToken);
         var after = await MaintenanceState(name, cancellationToken);
@@ -359,7 +359,7 @@ select case when @countDocs then (select count(*) from search_engine_blob.docume
             || (long)request.StartIndex+request.Count>1024
             || profile.Count>4096
             || request.QueryExpression?.Length>16384)
-            return await DocumentPageIdsCore(s,profile,request);
+            return await PageAsync(s,profile,request);
         var signature=JsonSerializer.Serialize(new
         {
             profile=profile.Order().ToArray(),request.QueryExpression,request.SortTokenName,
@@ -371,13 +371,13 @@ select case when @countDocs then (select count(*) from search_engine_blob.docume
         // The full signature is compared as well as the hash key, so a hash collision never
         // returns another query's page.
         if(cached?.Signature==signature&&cached.Ids is not null)
-            return DocumentPageResult(cached);
-        using var load=await CacheLoad(key,s.Cancellation);
+            return DocumentPageIds(s,cached);
+        using var load=await EnterCacheLoadAsync(key,s.Cancellation);
         // Another worker may have published the page while this request waited at the load gate.
         cached=_cache.Get<DocumentPage>(key);
         if(cached?.Signature==signature&&cached.Ids is not null)
-            return DocumentPageResult(cached);
-        var result=await DocumentPageIdsCore(s,profile,request);
+            return DocumentPageIds(s,cached);
+        var result=await PageAsync(s,profile,request);
         // Ids are stored only on the second request for the same signature or when others are
         // waiting; a first miss caches just the signature, so pages requested once cost little.
         var share=cached?.Signature==signature||load.HasWaiters;
@@ -415,7 +415,7 @@ select case when @countDocs then (select count(*) from search_engine_blob.docume
         if (field<0) return result;
         var matching = query is HasTokensQuery
             ? null
-            : await MatchingTokens(s,query,field);
+            : await MatchingTokens(s,field,query);
         try
         {
             if(matching!=null&&matching.Count==0)return result;

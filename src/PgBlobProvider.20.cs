@@ -15,11 +15,11 @@ await using(var cmd=Command(cn,tx,"select id,bindings from search_engine_blob.pe
 if(buffer.Count>0&&pending+add>_options.WriteWorkspaceBytes/2)break;pending+=add;if(pending>_options.WriteWorkspaceBytes)throw new PgBlobCapacityException("One pending document exceeds WriteWorkspaceBytes.",PgBlobCapacityReason.Workspace);
 buffer.Add(r.GetInt32(0),BlobCodec.DecodeBindings(compressed,_options.MaximumBlobBytes));}}
 if(buffer.Count==0){await tx.CommitAsync(c);return;}
-foreach(var part in buffer.GroupBy(p=>h.PartitionOf(p.Key))){var replaced=part.Select(p=>p.Key).ToHashSet();var existing=new List<(int Field,int Chunk,int Min,int Max)>();
+foreach(var part in buffer.GroupBy(p=>BucketOf(p.Key,h.PartitionSize))){var replaced=part.Select(p=>p.Key).ToHashSet();var existing=new List<(int Field,int Chunk,int Min,int Max)>();
 await using(var cmd=Command(cn,tx,"select field,chunk,min_doc,max_doc from search_engine_blob.blocks where index_id=@i and partition=@p order by field,chunk",("i",h.Id),("p",part.Key)))await using(var r=await cmd.ExecuteReaderAsync(c))while(await r.ReadAsync(c))existing.Add((r.GetInt32(0),r.GetInt32(1),r.GetInt32(2),r.GetInt32(3)));
 // Each field is visited if it appears in the batch or already has blocks, so stale rows of
 // replaced documents are dropped even when the new version lacks that field.
-foreach(var field in part.SelectMany(p=>p.Value.Select(b=>b.Field)).Concat(existing.Select(a=>a.Field)).Distinct()){var memory=part.SelectMany(x=>x.Value.Where(b=>b.Field==field).Select(b=>((Doc:x.Key,b.Token),b.Access))).ToDictionary(x=>x.Item1,x=>x.Item2);
+foreach(var field in part.SelectMany(p=>p.Value.Select(b=>b.Field)).Concat(existing.Select(a=>a.Field)).Distinct()){var memory=part.SelectMany(x=>x.Value.Where(b=>b.Field==field).Select(b=>((Doc:x.Key,b.Token),b.Holders))).ToDictionary(x=>x.Item1,x=>x.Item2);
 if(pending+memory.Count*80L>_options.WriteWorkspaceBytes)throw new PgBlobCapacityException("Flush field exceeds WriteWorkspaceBytes.",PgBlobCapacityReason.Workspace);
 var ids=existing.Where(a=>a.Field==field).Select(a=>a.Chunk).ToArray();int next=ids.Length==0?0:checked(ids.Max()+1);
 foreach(var chunk in existing.Where(a=>a.Field==field).Select(a=>a.Chunk)){byte[] bytes;await using(var cmd=Command(cn,tx,"select payload from search_engine_blob.blocks where index_id=@i and field=@f and partition=@p and chunk=@chunk",("i",h.Id),("f",field),("p",part.Key),("chunk",chunk)))bytes=(byte[])await cmd.ExecuteScalarAsync(c);

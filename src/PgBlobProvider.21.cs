@@ -22,7 +22,7 @@ namespace Cyriren.SearchEngine.PgBlob
         /// Finds the ids of the tokens in one field that satisfy a query, optionally limited to a
         /// candidate set. The result is cached and its memory is charged to the session.
         /// </summary>
-        private async Task<TokenSet> MatchingTokens(ReadSession s, int field, Query query, int[]? candidates)
+        private async Task<TokenSet> MatchingTokens(ReadSession s, int field, Query query, int[]? candidates = null)
         {
             using var trace = s.Trace?.Measure(QueryStage.TokenLookup);
             // The key includes the head id and the field revision, so a cached set is never reused
@@ -82,6 +82,28 @@ namespace Cyriren.SearchEngine.PgBlob
             // cached sets too.
             _cache.Set(key, tokens, tokens.Bytes);
             return tokens;
+
+            // Each builder adds its values to args as parameters and returns the condition.
+            string Equal(string column, object value)
+            {
+                args.Add(("value", value));
+                return column + "=@value";
+            }
+            string StringEquals(string value) => Equal("string_value", value);
+            string Range(string column, object? from, object? to, RangeLimitsInclusion inclusion)
+            {
+                var limits = new List<string> { column + " is not null" };
+                if (from is not null) { args.Add(("from", from)); limits.Add(column + (inclusion.HasFlag(RangeLimitsInclusion.From) ? ">=" : ">") + "@from"); }
+                if (to is not null) { args.Add(("to", to)); limits.Add(column + (inclusion.HasFlag(RangeLimitsInclusion.To) ? "<=" : "<") + "@to"); }
+                return string.Join(" and ", limits);
+            }
+            string ContainsText(string pattern)
+            {
+                var parameters = new List<(string Name, object? Value)>();
+                var text = PgBlobTextQuery.Build(pattern, parameters);
+                foreach (var (name, value) in parameters) args.Add((name, value!));
+                return "text_search @@ " + text;
+            }
         }
 
         /// <summary>
@@ -109,7 +131,7 @@ namespace Cyriren.SearchEngine.PgBlob
                 int before = ordered.Count + group.Count;
                 List<int> docIds = [];
                 Dictionary<int, object?> values = [];
-                SortPage page = await ReadSortPage(s, field, request.SortTokenField!, request.SortTokenDirection, offset);
+                SortPage page = await ReadSortPageAsync(s, request.SortTokenField, field, request.SortTokenDirection, offset);
                 Interlocked.Add(ref _sortCatalogValues, page.Values.Length);
                 foreach (SortValue item in page.Values)
                 {
@@ -189,6 +211,21 @@ namespace Cyriren.SearchEngine.PgBlob
                 }
             }
             return null;
+
+            // Moves the finished tie group into the page, highest document id first, as
+            // CandidateSortAsync does; true once the page is full.
+            bool Finish()
+            {
+                foreach (int negated in group) { if (ordered.Count >= needed) break; ordered.Add(-negated); seen.Add(-negated); }
+                group.Clear();
+                return ordered.Count >= needed;
+            }
+            // Keeps the needed highest document ids of one sort value.
+            void Keep(System.Collections.Generic.PriorityQueue<int, int> heap, int document)
+            {
+                heap.Enqueue(document, document);
+                if (heap.Count > needed) heap.Dequeue();
+            }
         }
     }
 }

@@ -14,10 +14,20 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
         // with fewer than requested.
         if(read<SortWindowSize)break;}return selected.ToArray();}
     /// <summary>
+    /// Narrows a resolved profile to its effective holders, the ones that hold documents or tokens
+    /// of the index, so that requests differing only in other holders share cached results.
+    /// </summary>
+    void CanonicalizeProfile(ref AccessProfile profile){
+        Interlocked.Increment(ref _canonicalProfiles);Interlocked.Add(ref _inputProfileHolders,profile.Count);
+        Interlocked.Add(ref _effectiveProfileHolders,profile.EffectiveHolders?.Count??profile.Count);Interlocked.Add(ref _documentProfileHolders,profile.DocumentHolders?.Count??0);
+        if(profile.EffectiveHolders is null||profile.SetEquals(profile.EffectiveHolders))return;
+        var canonical=new AccessProfile(profile.EffectiveHolders){AllTokens=profile.AllTokens,DocumentHolders=profile.DocumentHolders,EffectiveHolders=profile.EffectiveHolders,LegacyAclObserved=profile.LegacyAclObserved};
+        canonical.Ids.UnionWith(profile.Ids);profile=canonical;}
+    /// <summary>
     /// The public holder is always added, so even a null or empty holder list resolves to a
     /// non-empty profile.
     /// </summary>
-    async Task<AccessProfile> ResolveAccessProfile(ReadSession s,Guid[]? holders,bool canonicalize){using var scope=s.Trace?.Measure(QueryStage.Profile);var profile=new AccessProfile((holders??Array.Empty<Guid>()).Append(SearchEngine.PublicHolder));
+    async Task<AccessProfile> ResolveAccessProfile(ReadSession s,Guid[]? holders,bool canonicalize=true){using var scope=s.Trace?.Measure(QueryStage.Profile);var profile=new AccessProfile((holders??Array.Empty<Guid>()).Append(SearchEngine.PublicHolder));
         // Cache lookups run only when the head is access-ready or no canonicalization is asked
         // for. Sorting makes the key independent of the caller's holder order.
         s.Reserve(64L+profile.Count*48L,"Profile");Guid[]? input=null;string? resolutionKey=null;if(s.Head.AccessReady||!canonicalize){input=profile.Order().ToArray();

@@ -157,7 +157,7 @@ order by id,field,part
     {
         // A non-positive take returns an empty page without reserving or querying.
         if (take <= 0)
-            return new([]);
+            return new([], 0);
         var page = new List<SortValue>();
         long pageBytes = 32;
         s.Reserve(pageBytes, "ReadSort");
@@ -205,7 +205,7 @@ where index_id=@i and field_id=@f order by length_value {(direction == SortDirec
                 pageBytes += itemBytes;
                 page.Add(item);
             }
-            return new(page);
+            return new([.. page], pageBytes);
         }
         finally { s.Release(pageBytes); }
     }

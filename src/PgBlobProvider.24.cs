@@ -22,6 +22,16 @@ namespace Cyriren.SearchEngine.PgBlob;
 public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 {
     /// <summary>
+    /// A cached page is charged to the session as a fresh read is, since callers release page.Bytes.
+    /// </summary>
+    private SortPage CachedSortPage(SortPage page, ReadSession s)
+    {
+        s.Reserve(page.Bytes, "ReadSortPage");
+        Interlocked.Increment(ref _sortPageHits);
+        return page;
+    }
+
+    /// <summary>
     /// Reads up to 256 tokens ordered by the sort column, skipping rows where it is null, starting
     /// at offset; ties break on id so paging stays stable.
     /// </summary>
@@ -33,7 +43,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         if (_cache.Get<SortPage>(key) is SortPage cached) return CachedSortPage(cached, s);
         // Checks the cache again after taking the load gate, so a reader that waited reuses the
         // page another reader just loaded.
-        using var gate = await CacheLoad(key, s.Cancellation); if (_cache.Get<SortPage>(key) is SortPage raced) return CachedSortPage(raced, s);
+        using var gate = await EnterCacheLoadAsync(key, s.Cancellation); if (_cache.Get<SortPage>(key) is SortPage raced) return CachedSortPage(raced, s);
         var values = new List<SortValue>(); long bytes = 64; s.Reserve(bytes, "ReadSortPage"); using var span = s.Trace?.Measure(QueryStage.SortCatalogRead);
         await using (var c = Command(s.Connection, s.Transaction, $"select id,{column} from search_engine_blob.tokens where index_id=@i and field=@f and {column} is not null order by {column} {(direction == SortDirection.Ascending ? "asc" : "desc")},id offset @offset limit 256", ("i", s.Head.Id), ("f", field), ("offset", offset)))
         {

@@ -1,6 +1,5 @@
 using NpgsqlTypes;
 using Npgsql;
-using QueryTrace;
 using Cyriren.SearchEngine.Api;
 using Cyriren.SearchEngine.Internals;
 using System.Buffers;

@@ -345,12 +345,10 @@ create temp table pgblob_write_parts(id int,field int,part int,payload bytea) on
                 var kept = item.Kept;
                 // Duplicate (field, token) pairs merge into one binding, with their holders united
                 // and mapped to holder ids.
-                var bindings = kept.Concat(item.NewTokens.GroupBy(t => (t.Item1, t.Item2)).Select(g => new TokenBinding
-                {
-                    Field = g.Key.Item1,
-                    Token = tokenIds[g.Key],
-                    Holders = g.SelectMany(t => t.Item3).Distinct().Select(holder => holderIds[holder]).ToArray()
-                })).ToArray();
+                var bindings = kept.Concat(item.NewTokens.GroupBy(t => (t.Item1, t.Item2)).Select(g => new TokenBinding(
+                    g.Key.Item1,
+                    tokenIds[g.Key],
+                    new HolderSet(g.SelectMany(t => t.Item3).Distinct().Select(holder => holderIds[holder]).Order().ToArray())))).ToArray();
                 // A deleted document queues empty bindings, so its earlier contributions can be
                 // removed when the pending changes are flushed.
                 var pending = item.Deleted ? Array.Empty<TokenBinding>() : bindings;

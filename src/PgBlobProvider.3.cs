@@ -5,7 +5,6 @@ using System.Text.Json;
 using Npgsql;
 using Cyriren.SearchEngine.Api;
 using Cyriren.SearchEngine.Internals;
-using Cyriren.SearchEngine.PgBlob.Internals;
 using Cyriren.SearchEngine.Queries;
 
 namespace Cyriren.SearchEngine.PgBlob;
@@ -43,7 +42,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
             long reserved = 0;
             try
             {
-                await foreach (var (document, rows) in ReadBindings(s, ids, [field]))
+                await foreach (var (document, rows) in ReadMany(s, ids, [field]))
                 {
                     var tokens = rows.Where(b => b.Field == field && Allowed(b.Holders, profile, s)).Select(b => b.Token).ToArray();
                     // Charges 96 bytes per document plus 12 per token; a document with 10 visible
@@ -63,7 +62,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
                 if (union.Length == 0) continue;
                 // A null match set means every visible token counts, because HasTokensQuery has no
                 // token match step here.
-                var matching = query is HasTokensQuery ? null : await MatchingTokens(s, query, field, union);
+                var matching = query is HasTokensQuery ? null : await MatchingTokens(s, field, query, union);
                 try
                 {
                     foreach (var (document, tokens) in selected)
@@ -140,7 +139,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
     /// nesting deeper than 64 levels is rejected. A null query or AllwaysQuery returns every
     /// visible document.
     /// </summary>
-    private async Task<DocSet> EvaluateCore(ReadSession s, Query query, HashSet<Guid> profile, DocSet visible, int depth)
+    private async Task<DocSet> EvaluateCore(ReadSession s, Query query, HashSet<Guid> profile, DocSet visible, int depth = 0)
     {
         s.Cancellation.ThrowIfCancellationRequested();
         if (depth > 64) throw new ArgumentException("Query nesting exceeds 64 levels.");
@@ -152,7 +151,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         {
             // NOT is evaluated as the visible set minus the inner matches, so it can never add a
             // document the caller cannot see.
-            result.Or(visible); result.Except(await Evaluate(s, not.Query, profile, visible, depth + 1)); return result;
+            result.Or(visible); result.Except(await EvaluateCore(s, not.Query, profile, visible, depth + 1)); return result;
         }
         // AND narrows one result set in place, operand by operand, and stops as soon as it is
         // empty. A small or selective candidate set is checked directly instead of evaluating the
@@ -165,17 +164,17 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
             else if (IsAtomic(q) && before <= 64) candidates = await FilterCandidates(s, q, profile, result);
             // An indexed predicate is treated as selective when its current
             // candidate set is at most a quarter of the index.
-            else candidates = IsAtomic(q) && PredicateCost(q) > 0 && before <= s.Head.NextDoc / 4 ? await FilterPostingCandidates(s, q, profile, result) : await Evaluate(s, q, profile, visible, depth + 1);
+            else candidates = IsAtomic(q) && PredicateCost(q) > 0 && before <= s.Head.NextDoc / 4 ? await FilterPostingCandidates(s, q, profile, result) : await EvaluateCore(s, q, profile, visible, depth + 1);
             before_ids.And(candidates); if (result.Count == 0) break; } return result; }
         // OR accumulates into the empty result set by union of each operand's matches.
-        if (query is OrQuery or2) { foreach (var q in or2.Queries) { var collected = result; collected.Or(await Evaluate(s, q, profile, visible, depth + 1)); } return result; }
+        if (query is OrQuery or2) { foreach (var q in or2.Queries) { var collected = result; collected.Or(await EvaluateCore(s, q, profile, visible, depth + 1)); } return result; }
         query = ScalarStorage.Normalize(query);
         string tokenName = QueryField(query);
         int field = Array.IndexOf(s.Head.Fields, Name(tokenName));
         if (field < 0) return result;
         // A match set that comes back empty means no token of the field can match, so block
         // reading is skipped. For HasTokensQuery the field's tokens are not filtered.
-        TokenSet? tokenIds = query is HasTokensQuery ? null : await MatchingTokens(s, query, field);
+        TokenSet? tokenIds = query is HasTokensQuery ? null : await MatchingTokens(s, field, query);
         if (tokenIds != null && tokenIds.Count == 0) return result;
         var pending = await Pending(s);
         try
@@ -286,7 +285,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         => Read<LoadDocumentsResponse>(request.IndexName, async s =>
         {
             var ids = await ResolveDocumentIds(s, request.DocumentsIds);
-            return new() { Documents = await Documents(s, ids, await Profile(s, request.Holders, false), request.TokensToReturn, request.WithTerms) };
+            return new() { Documents = await Documents(s, ids, await ResolveAccessProfile(s, request.Holders, false), request.TokensToReturn, request.WithTerms) };
         }, cancellationToken, nameof(LoadDocuments));
 
     public Task<SearchDocumentsResponse> SearchDocuments(SearchDocumentsRequest request, CancellationToken cancellationToken = default)
@@ -295,7 +294,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
             // A zero Count returns before the access profile is resolved or any query runs.
             if (request.StartIndex < 0 || request.Count < 0) throw new ArgumentOutOfRangeException(nameof(request));
             if (request.Count == 0) return new() { Documents = [] };
-            var profile = await Profile(s, request.Holders);
+            var profile = await ResolveAccessProfile(s, request.Holders);
             // Compute the page first, while the temporary changes table is alive.
             int[] selectedIds = await SelectDocumentPage(s, profile, request);
             s.Reserve(32 + (long)selectedIds.Length * sizeof(int), "Projection page IDs");
@@ -336,10 +335,10 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
     public Task<CountDocumentsResponse> CountDocuments(CountDocumentsRequest request, CancellationToken cancellationToken = default)
         => Read(request.IndexName, async s =>
         {
-            var profile = await Profile(s, request.Holders);
-            var visible = await Visible(s, profile);
+            var profile = await ResolveAccessProfile(s, request.Holders);
+            var visible = await SearchVisibileSet(s, profile);
             var query = Query.Parse(request.QueryExpression);
-            var matches = await Evaluate(s, query, profile, visible);
+            var matches = await EvaluateCore(s, query, profile, visible);
             int count = matches.Count;
             // Demand is only recorded for real filters; an unfiltered count would cover the whole
             // index.

@@ -17,7 +17,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
     // A cached window is tried before taking the keyed load gate, so a hit never waits on a
     // concurrent loader.
     if (window is { } checkpoint && CachedSortWindow(s, checkpoint, request) is { } checkpointed) return checkpointed;
-    AsyncKeyedGate.Lease? load = window is { } keyed ? await CacheLoad(keyed.SortToken, s.Cancellation) : null;
+    AsyncKeyedGate.Lease? load = window is { } keyed ? await EnterCacheLoadAsync(keyed.SortToken, s.Cancellation) : null;
     try {
       // Checked again under the gate: another caller holding it may have filled the window while
       // this one waited.
@@ -43,7 +43,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
         StartIndex = 0,
         Count = Math.Min(SortWindowSize, candidateCount)
       };
-      var sorted = await CandidateSortedDocuments(s, docs, profile, sortRequest, candidateCount, field, pending);
+      var sorted = await CandidateSortAsync(s, field, candidateCount, docs, false, profile, pending, sortRequest);
       if (window is not { } sortKey) return sorted;
       // The last argument records whether the window holds every candidate, which is true only
       // when the sort returned exactly candidateCount documents.
@@ -73,11 +73,11 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
     // Caching is skipped when the cache is disabled or any input is large (over 4096 holders,
     // 16384 filter chars, 4096 pattern chars, 128 requests or 4096 requested tokens in total), and
     // the query runs directly.
-    if (_options.CacheBytes == 0 || holders.Length > 4096 || filter?.Length > 16384 || pattern?.Length > 4096 || requests.Length > 128 || requests.Sum(r => (long)Math.Max(0, r.Count)) > 4096) return await FindTokensCore(s, holders, filter, requests, pattern);
+    if (_options.CacheBytes == 0 || holders.Length > 4096 || filter?.Length > 16384 || pattern?.Length > 4096 || requests.Length > 128 || requests.Sum(r => (long)Math.Max(0, r.Count)) > 4096) return await FindTokensCore(s, holders, filter, pattern, requests);
     // The public holder is always added and holders are deduplicated and ordered, so requests
     // differing only in holder order or in listing the public holder share one key.
     var signature = JsonSerializer.Serialize(new { Holders = holders.Append(SearchEngine.PublicHolder).Distinct().Order().ToArray(), filter, requests, pattern });
-    if (signature.Length > 131_072) return await FindTokensCore(s, holders, filter, requests, pattern);
+    if (signature.Length > 131_072) return await FindTokensCore(s, holders, filter, pattern, requests);
     s.Reserve(signature.Length * 2L + 128, nameof(FindTokens));
     // The key includes index id and revision, so a new revision never reads an older result. The
     // hash only shortens the key; the full signature is compared on read to reject collisions.
@@ -85,10 +85,10 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
     var cached = _cache.Get<TokenResult>(key);
     // A copy is returned so callers cannot change the cached tokens.
     if (cached?.Signature == signature && cached.Tokens != null) return Copy(cached);
-    using var load = await CacheLoad(key, s.Cancellation);
+    using var load = await EnterCacheLoadAsync(key, s.Cancellation);
     cached = _cache.Get<TokenResult>(key);
     if (cached?.Signature == signature && cached.Tokens != null) return Copy(cached);
-    var result = await FindTokensCore(s, holders, filter, requests, pattern);
+    var result = await FindTokensCore(s, holders, filter, pattern, requests);
     var bytes = 128 + signature.Length * 2L + result.Sum(t => TokenBytes(t) + 8);
     // Tokens are kept only on the second request for the same signature or when others wait on the
     // gate, and only if they fit in 1 MiB and a sixteenth of the cache. Otherwise a signature-only
@@ -99,9 +99,14 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
     return result;
   }
 
+  private TokenInfo[] Copy(TokenResult cached) {
+    Interlocked.Increment(ref _tokenResultHits);
+    return [.. cached.Tokens.Select(t => CopyToken(t, false, t.Statistics))];
+  }
+
   private async Task<Dictionary<int, TokenCountsMap>> CountsFromDocuments(ReadSession s, DocSet documents, HashSet<Guid> profile, HashSet<int> fields, Dictionary<int, Dictionary<int, int>>? nominated = null) {
     var result = new Dictionary<int, TokenCountsMap>();
-    await foreach (var row in ReadBindings(s, documents.Ids(), fields))
+    await foreach (var row in ReadMany(s, documents.Ids(), fields))
       foreach (var binding in row.Item2)
         if (fields.Contains(binding.Field) && (nominated is null || nominated[binding.Field].ContainsKey(binding.Token)) && Allowed(binding.Holders, profile, s)) {
           // A field's map is created only when its first allowed binding is seen, so fields with
@@ -120,7 +125,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
     await using (var transaction = await connection.BeginTransactionAsync(cancellationToken))
       if (await Head(connection, transaction, request.IndexName, false, cancellationToken) is null)
         return new() { IndexName = request.IndexName, IndexVersion = -1, TokenNames = [], Versions = [] };
-    return await Read(request.IndexName, async s => {
+    return await Read<GetIndexStateResponse>(request.IndexName, async s => {
       var (baseName, version) = IndexVersion(s.Head.Name);
       var heads = new List<IndexHead>();
       await using (var command = Command(s.Connection, s.Transaction, "select id,name,fields,revision,generation,next_doc,next_token,partition_size from search_engine_blob.indexes\nwhere name=@name or left(name,length(@base)+1)=@base || '.'", ("name", s.Head.Name), ("base", baseName)))
@@ -138,7 +143,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
       var versions = new List<IndexVersionState>();
       foreach (var indexHead in heads) {
         var versionSession = indexHead.Id == s.Head.Id ? s : new ReadSession(this, s.Connection, s.Transaction, indexHead, s.Cancellation, s);
-        versions.Add(await VersionState(versionSession, request.FullState));
+        versions.Add(await StateAsync(versionSession, request.FullState));
       }
       return new() { IndexName = baseName, IndexVersion = version, TokenNames = s.Head.Fields.Order(StringComparer.Ordinal).ToArray(), Versions = versions.OrderBy(v => v.Version).ToArray() };
     }, cancellationToken, nameof(GetIndexState));

@@ -45,18 +45,10 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 			{
 				if (!buffers.TryGetValue(field, out var rows) || rows.Count == 0)
 					return;
-				// Rows are sorted by token, then by document, because WriteBlocks expects rows in
-				// that order.
+				// Rows are sorted by token, then by document, so each block written covers one token range.
 				rows.Sort((a, b) => a.Token == b.Token ? a.Document.CompareTo(b.Document) : a.Token.CompareTo(b.Token));
-				var key = new TokenField(field, const_order(partition, 1023));
-				var chunk = chunks.TryGetValue(field, out var x) ? x : 0;
-				await WriteBlocks(c, tx, head, key, chunk, rows.Select(r => new SortedWriteRow(r.Token, r.Document, r.Holders)), cancellationToken);
-				// After the first write of a field within a partition, later writes of that field
-				// in the same partition pass this value as the chunk.
-				chunks[field] = 0x7fffffff;
-				buffers.Remove(field);
-				total -= sizes.TryGetValue(field, out var old) ? old : 0;
-				sizes.Remove(field);
+				// Chunk numbers go on from the field's last block in this partition.
+				total -= await FlushBlocksAsync(c, tx, head, partition, buffers, chunks, sizes, field, cancellationToken);
 			}
 			// A second connection reads the committed state under RepeatableRead, so it does not
 			// see the uncommitted renumbering made by tx. It recomputes new_id with the same
@@ -152,13 +144,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 		return queue.UnorderedItems.OrderByDescending(x => x.Priority).Select(x => x.Element).ToArray();
 		} finally { s.Release((long)count*64); }
 	}
-	async Task<int[]> OrderedTokenValues(ReadSession s, int field, TokenCountsMap counts, TokensRequest request)
-	{
-		var bounded = Math.Min((long)request.Count, counts.Count);
-		s.Reserve(bounded * 64 + counts.Count * 16, "OrderedTokenValues");
-		try { return request.SortingStrategy == SortingStrategy.Statistics ? BestStatistics(s, counts, await TermWeights(s, field, request.NameFilter), request) : OrderByTokenValue(s, counts, await TokenValues(s, field, counts.Keys, request.SortTokenField), request).Take((int)bounded).ToArray(); }
-		finally { s.Release(bounded * 64 + counts.Count * 16); }
-	}
+	async Task<int[]> OrderedTokenValues(ReadSession s, int field, TokenCountsMap counts, TokensRequest request) => await OrderedTokens(request, s, field, counts);
 	async Task<int[]?> OrderedPage(ReadSession s, DocSet docs, HashSet<Guid> profile, SearchDocumentsRequest request, int field, int candidateCount)
 	{
 		var needed = checked(request.StartIndex + request.Count);
@@ -169,7 +155,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 		var reserved = s.ReservedBytes;
 		try
 		{
-			var result = await OrderedPageCore(s, docs, profile, request, field, candidateCount, needed);
+			var result = await OrderedPageCore(s, field, needed, candidateCount, request, docs, profile);
 			if (result is null)
 				Interlocked.Increment(ref _sortProbeFallbacks);
 			return result;
@@ -185,92 +171,8 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 			s.Release(s.ReservedBytes - reserved);
 		}
 	}
-	/// <summary>
-	/// This is a counting sort over token ranks. post holds prefix sums of the per-token document
-	/// counts, and cursor is the next free slot in each rank's bucket. For example, counts 3, 0, 2
-	/// give post = [0, 3, 3, 5].
-	/// </summary>
-	async Task<int[]?> OrderedPageCore(ReadSession s, DocSet docs, HashSet<Guid> profile, SearchDocumentsRequest request, int field, int candidateCount, int needed)
-	{
-		if (candidateCount <= 4)
-			return null;
-		var orderedTokens = field <= 0 ? null : await TokenValues(s, field, null, request.SortTokenField);
-		if (orderedTokens is null || orderedTokens.Count == 0)
-			return null;
-		var counts = s.DocumentCounts(field, docs, orderedTokens.Keys);
-		// If fewer documents carry the field than there are candidates, the buckets cannot hold
-		// every document, so the general path is used instead.
-		if (counts.Count < docs.Count)
-			return null;
-		s.Reserve(counts.Count * 32L + 256L, "OrderedPage-estimate");
-		var post = new long[orderedTokens.Count + 1];
-		for (var i = 0; i < orderedTokens.Count; i++)
-			post[i + 1] = post[i] + counts.Get(orderedTokens[i].Token);
-
-		s.Reserve((long)(candidateCount/16 + 1) * 8L, "OrderedPage-sparse");
-		var ordered = new long[checked(candidateCount + 1)];
-		var cursor = post.ToArray();
-
-		// About 256 snapshots of post are kept, one per stride of documents. For example, 10000
-		// candidates give a stride of 40 and 250 snapshots.
-		var sparseCount = 256;
-		var sparseStride = Math.Max(1, (candidateCount + sparseCount - 1) / sparseCount);
-		var sparse = sparseStride == 1 ? null : new long[(candidateCount + sparseStride - 1) / sparseStride][];
-
-		var pos = 0;
-		if (sparse != null)
-		{
-			var sparseIdx = 0;
-			foreach (var document in docs)
-			{
-				if (sparseIdx < sparse.Length && pos % sparseStride == 0)
-					sparse[sparseIdx++] = (long[])post.Clone();
-				pos++;
-			}
-		}
-
-		pos = 0;
-		foreach (var document in docs)
-		{
-			long from = sparse is null ? 0 : sparse[pos / sparseStride]![field];
-			var token = FindKnownToken(s, field, document, orderedTokens, checked((int)from), checked((int)post[field + 1]), request.SortTokenField);
-			var rank = Array.BinarySearch(orderedTokens.Values, token);
-			ordered[cursor[rank]++] = document;
-			pos++;
-		}
-		// After the fill, the last cursor must equal the candidate count. Otherwise some document
-		// was not placed.
-		if (cursor[^1] != candidateCount)
-			throw new InvalidDataException("The indexed sort field does not cover every candidate document.");
-
-		var resultSize = Math.Min(request.Count, candidateCount - request.StartIndex); if (resultSize <= 0) return [];
-		s.Reserve(resultSize * 8L + 256L, "OrderedPage-result");
-		var result = new int[resultSize];
-		var written = 0;
-		var skip = request.StartIndex;
-		// The page is taken rank by rank. skip consumes whole buckets until StartIndex falls
-		// inside one. For descending order, only the slice taken from each bucket is reversed.
-		for (var rank = 0; rank < orderedTokens.Count && written < result.Length; rank++)
-		{
-			var count = checked((int)(cursor[rank] - post[rank]));
-			if (count == 0)
-				continue;
-			if (skip >= count)
-			{
-				skip -= count;
-				continue;
-			}
-			var from = checked((int)(post[rank] + skip));
-			var length = Math.Min(count - skip, result.Length - written);
-			var documents = ordered.AsSpan(from, length);
-			if (request.SortDirection == SortDirection.Descending)
-				documents.Reverse();
-			documents.CopyTo(result.AsSpan(written));
-			written += length;
-			skip = 0;
-		}
-		return result;
-	}
+	Task<int[]?> OrderedPageCore(ReadSession s, DocSet docs, HashSet<Guid> profile, SearchDocumentsRequest request, int field, int candidateCount, int needed) =>
+		OrderedPageCore(s, field, needed, candidateCount, request, docs, profile);
 	/// <summary>
 	/// A sparse sort is only used when count is below one eighth of next_doc and 192 bytes per
 	/// document fit in a quarter of the query workspace.
@@ -390,7 +292,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 					return null;
 				}
 				var repair = new SearchDocumentsRequest { IndexName = request.IndexName, SortTokenName = request.SortTokenName, SortTokenField = request.SortTokenField, SortTokenDirection = request.SortTokenDirection, Count = count };
-				var sorted = await CandidateSortedDocuments(s, candidates, profile, repair, count, Array.IndexOf(s.Head.Fields, Name(request.SortTokenName)), null, true);
+				var sorted = await CandidateSortAsync(s, Array.IndexOf(s.Head.Fields, Name(request.SortTokenName)), count, candidates, true, profile, null, repair);
 				// An incomplete window is truncated just after the anchor, because documents past
 				// it in the new sort order may belong to unseen positions.
 				var length = cached.Complete || count == candidateCount ? sorted.Length : Array.IndexOf(sorted, lastAnchor) + 1;
@@ -508,159 +410,6 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 		}
 	}
 
-	async Task<Dictionary<int, Dictionary<int, int>>> BatchTermWeights(ReadSession s, IEnumerable<int> fields, string? pattern)
-	{
-		var result = new Dictionary<int, Dictionary<int,int>>();
-		// Without current term statistics, every field gets an empty weight map, so ranking falls
-		// back to counts.
-		if (!_options.UseTermStatistics || !s.Head.TermStatisticsCurrent)
-		{
-			foreach (var field in fields) result[field] = [];
-			return result;
-		}
-		var current = new List<int>();
-		foreach (var field in fields)
-		{
-			// The cache key includes the revision and the pattern, so weights are never reused
-			// across revisions or filters.
-			var key = $"{s.Head.Id}:{s.Head.Revision}:weights:{field}:{pattern}";
-			if (_cache.Get<Dictionary<int, int>>(key) is { } cached)
-				result[field] = cached;
-			else
-				current.Add(field);
-		}
-		if (current.Count == 0)
-			return result;
-		s.Reserve(192L * current.Count * s.Head.BatchSize, "BatchTermWeights");
-		try
-		{
-		async Task Query(IReadOnlyList<int> values)
-		{
-			var locals = values.Select((_, i) => $"l{i + 1}").ToArray();
-			const int sourceParentheses = 1;
-			var sql = string.Concat(Enumerable.Range(0, s.Head.BatchSize).Select(part => CompiledTermWeightSql(part, @case(pattern), locals, int.MaxValue / 2048, sourceParentheses)));
-			await using var c = await _source.OpenConnectionAsync(s.Source);
-			await using var cm = Command(c, null, sql, ("i", s.Head.Id));
-			cm.Parameters.Add("l", NpgsqlDbType.Array | NpgsqlDbType.Integer).Value = values.ToArray();
-			if (PatternCapture(@case(pattern)) is { } capture)
-				cm.Parameters.AddWithValue("p", pattern!);
-			else if (@case(pattern) is { Kind: MatchCase.Prefix } prefix)
-				cm.Parameters.AddWithValue("p", prefix.Pattern);
-			cm.CommandTimeout = _options.CommandTimeoutSeconds;
-			await cm.PrepareAsync();
-			await using var r = await cm.ExecuteReaderAsync();
-			while (await r.ReadAsync())
-			{
-				var field = r.GetInt32(0);
-				var token = r.GetInt32(1);
-				if (token >= 0)
-					result.GetOrAdd(field)[token] = checked((int)r.GetInt64(2));
-			}
-		}
-		foreach (var field in current)
-			result[field] = [];
-		var fieldsLeft = current.ToList();
-		while (fieldsLeft.Count > 0)
-		{
-			var size = s.Head.BatchSize; var docsLeft = new HashSet<int>(Enumerable.Range(0, s.Head.NextDoc / s.Head.PartitionSize + ((s.Head.NextDoc % s.Head.PartitionSize) < 1024 ? 0 : 1)));
-			foreach (var field in current)
-				range(field, out _, out size);
-			var selected = Enumerable.Range(0, Math.Min(s.Head.BatchSize, size)).Select(part => docsLeft.Count(d => Contains(part * s.Head.BatchSize + d, s.Head.PartitionSize))).OrderByDescending(c => c).Take(64).Sum();
-			var perChunk = Math.Max(1, (int)Math.Min(1024, Math.Max(64, s.Reservation / 6 / Math.Max(s.Head.BatchSize, selected))));
-			void range(int field, out int start, out int count)
-			{
-				const long sourceParentheses = 32L;
-				var fixedBytes = (long)s.Head.BatchSize * _options.TargetBlockBytes * (1214 - (2L * sourceParentheses + 21 * 2) / 2) / 1024;
-				var variable = s.Reservation / 6 - fixedBytes;
-				if (variable < 0)
-					throw new PgBlobCapacityException("The query memory cannot represent one full compressed token block in each source branch.", PgBlobCapacityReason.Workspace);
-				var total = (int)Math.Min(1024, variable / 64 / Math.Max(1, s.Head.NextDoc / s.Head.PartitionSize + 1));
-				var size = total / s.Head.BatchSize;
-				if (size > 0)
-				{
-					var shift = Math.Clamp(field, 0, size * s.Head.BatchSize - 1) % s.Head.BatchSize;
-					start = Math.Min(Math.Max(0, field - checked((int)Math.Ceiling((double)shift * size / total))), s.Head.NextDoc / 1024 + 1 - total);
-				}
-				else
-				{
-					start = field;
-					size = 1;
-				}
-				count = Math.Min(size, s.Head.NextDoc / 1024 + 1 - start);
-				if (count <= 0 || count * s.Head.BatchSize != total || total * 64L * (fixedBytes / size + 21 * 2) > s.Reservation)
-					throw new InvalidDataException("The provider cannot split the scan into complete independent compressed blocks.");
-			}
-			var selection = fieldsLeft.Select(field => { range(field, out var start, out var _); return (field, start, docsLeft.Count(d => Contains(field - start + d * s.Head.BatchSize, s.Head.PartitionSize))); }).OrderByDescending(c => c.Item3).Take(64).ToArray();
-			var work = selection.Select(value => value.field).Concat(fieldsLeft.Where(f => !selection.Any(s => s.field == f)).OrderBy(_ => Guid.NewGuid()).Take(Math.Max(0, 64 - selection.Length))).OrderBy(f => f).ToArray();
-			var eachField = Math.Max(64, (int)(fieldsLeft.Count == work.Length ? 64 : Math.Min(64, s.Reservation / 6 / work.Length / (s.Head.NextDoc / 64 + 1))));
-			foreach (var field in work)
-			{
-				range(field, out var start, out var _);
-
-				for (var skip = 0; skip < s.Head.NextDoc / 1024 + 1; skip += eachField)
-				{
-					var values = Enumerable.Range(skip, eachField).Select(n => start + n * s.Head.BatchSize).Where(value => value < s.Head.NextDoc / 1024 + 1).ToArray();
-					if (values.Length > 0)
-						await Query(values);
-				}
-			}
-			fieldsLeft.RemoveAll(work.Contains);
-		}
-		foreach (var field in current)
-			_cache.SetVersioned($"{s.Head.Id}:{s.Head.Revision}:weights:{field}:{pattern}", result[field], 64 * result[field].Count + 192, s.Head.Revision);
-		return result;
-		}
-		finally { s.Release(192L * current.Count * s.Head.BatchSize); }
-	}
-	async Task<Dictionary<int, int>> TermWeights(ReadSession s, int field, string? pattern)
-	{
-		var key = $"{s.Head.Id}:{s.Head.Revision}:weights:{field}:{pattern}";
-		// Weights are used only when term statistics are enabled and current for this head.
-		if (!_options.UseTermStatistics || !s.Head.TermStatisticsCurrent)
-			return [];
-		if (_cache.Get<Dictionary<int, int>>(key) is { } cached)
-			return cached;
-		s.Reserve((long)s.Head.BatchSize * 192, "TermWeights");
-		try
-		{
-		var result = new Dictionary<int, int>();
-		async Task Query(IEnumerable<int> values)
-		{
-			var locals = values.ToArray();
-			const long sourceParentheses = 1;
-			var work = CompiledTermWeightSql(0, @case(pattern), locals, 214 - (2 * sourceParentheses + 21 * 2) / s.Head.BatchSize, sourceParentheses) + "  order by token";
-			await using var c = await _source.OpenConnectionAsync(s.Source);
-			await using var cm = Command(c, null, "select token, document_count from (" + work + ") counted",
-				("i", s.Head.Id), ("f", field), ("l", locals));
-			if (PatternCapture(@case(pattern)) is { } capture)
-				cm.Parameters.AddWithValue("p", NpgsqlDbType.Varchar, pattern!);
-			else if (@case(pattern) is { Kind: MatchCase.Prefix } prefix)
-				cm.Parameters.AddWithValue("p", NpgsqlDbType.Varchar, prefix.Pattern);
-			cm.CommandTimeout = _options.CommandTimeoutSeconds;
-			using var r = await cm.ExecuteReaderAsync();
-			while (await r.ReadAsync())
-				result[r.GetInt32(0)] = checked((int)r.GetInt64(1));
-		}
-		var chunk = Math.Max(1, (int)Math.Min(1024, Math.Max(64, (s.Reservation / (6L * s.Head.BatchSize)))));
-		var remaining = Enumerable.Range(0, s.Head.NextDoc / 1024 + 1).ToList();
-		while (remaining.Count > 0)
-		{
-			// Partitions are queried in random chunks grouped by batch. Each query adds to the
-			// result, and each processed group is removed from the remaining list until none are
-			// left.
-			foreach (var n in remaining.OrderBy(_ => Guid.NewGuid()).Take(chunk).GroupBy(partition => partition / s.Head.BatchSize).OrderBy(group => group.Key))
-			{
-				const long sourceParentheses = 1;
-				await Query(n.Take(checked((int)(s.Reservation / 6L / (192L + 19L * 2 + 2 * sourceParentheses))) - s.Head.BatchSize).Select(partition => partition % s.Head.BatchSize));
-				remaining.RemoveAll(n.Contains);
-			}
-		}
-
-		// The cache entry is versioned by the revision, and its cost is estimated at 64 bytes per
-		// token plus 192.
-		_cache.SetVersioned(key, result, 64 * result.Count + 192, s.Head.Revision);
-		return result;
-		}
-		finally { s.Release((long)s.Head.BatchSize * 192); }
-	}
+	Task<Dictionary<int, Dictionary<int, int>>> BatchTermWeights(ReadSession s, IEnumerable<int> fields, string? pattern) => CountTermDocsAsync(s, pattern ?? "", fields);
+	Task<Dictionary<int, int>> TermWeights(ReadSession s, int field, string? pattern) => TermWeightsAsync(s, pattern ?? "", field);
 }

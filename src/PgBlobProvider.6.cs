@@ -8,7 +8,6 @@ using System.Text.Json;
 using Npgsql;
 using NpgsqlTypes;
 using Cyriren.SearchEngine.Api;
-using static Cyriren.SearchEngine.PgBlob.PgBlobStorage;
 
 namespace Cyriren.SearchEngine.PgBlob;
 
@@ -65,63 +64,23 @@ cross join lateral (select case
         var accessBudget=(long)(_options.CacheBytes*(request.AccessBudgetPercent/100d));
         // A zero ceiling returns before any read, so nothing can be admitted.
         if(ceiling==0)return new(true,0,0,0,0,0,_cache.Statistics.Bytes,0,false,true,0,0,0);
-        var selection=await Read(request.IndexName,async s=>
-        {
-            var documents=new List<int>();var fields=new List<string>();var demanded=0;bool hasAccess;
-            // Demand is compared as a fraction, so DemandPercent 40 tests demand>=0.4. Ordering by
-            // document after demand keeps ties stable between runs.
-            await using(var c=Command(s.Connection,s.Transaction,"select document,demand>=@demand from search_engine_blob.document_demand where index_id=@i order by demand desc,document limit @n",("i",s.Head.Id),("n",request.Count),("demand",request.DemandPercent/100d)))
-            await using(var reader=await c.ExecuteReaderAsync(s.Cancellation))
-                while(await reader.ReadAsync(s.Cancellation)){s.Reserve(16,nameof(WarmupWorkingSet));documents.Add(reader.GetInt32(0));if(reader.GetBoolean(1))demanded++;}
-            await using(var c=Command(s.Connection,s.Transaction,"select field_name from search_engine_blob.sort_fields where index_id=@i order by field_name",("i",s.Head.Id)))
-            await using(var reader=await c.ExecuteReaderAsync(s.Cancellation))
-                while(await reader.ReadAsync(s.Cancellation)){s.Reserve(64,nameof(WarmupWorkingSet));fields.Add(reader.GetString(0));}
-            await using(var c=Command(s.Connection,s.Transaction,"select exists(select 1 from search_engine_blob.access where index_id=@i)",("i",s.Head.Id)))
-                hasAccess=await c.ExecuteScalarAsync(s.Cancellation) is true;
-            return (documents.ToArray(),fields.ToArray(),hasAccess,demanded,documents.Count);
-        },ct,nameof(WarmupWorkingSet));
+        // Demanded documents first (DemandPercent of the count), then the newest.
+        var selection=await Read(request.IndexName,s=>SelectWarmupCandidatesAsync(s,request.Count,request.DemandPercent),ct,nameof(WarmupWorkingSet));
         long aclBlocks=0,blocks=0,accessAdmitted=0;var aclStopped=false;
-        // Access lists are warmed only when a budget was granted and the index has at least one
-        // access row.
-        if(accessBudget>0&&selection.Item3)
+        // Access lists are warmed only when a budget was granted and the index has an access index.
+        if(accessBudget>0&&selection.AccessReady)
         {
             using var admission=_cache.BeginWarmup(accessBudget,ceiling);
             Guid? lastHolder=null;var lastPart=0;
-            var partitions=selection.Item1.Select(partition).Distinct().ToArray();
-            // Both passes restart paging from the beginning. The first pass advances the partition
-            // cursor past each row's partition, and the second does not.
+            var partitions=selection.Ids.Select(id=>id/AccessDocuments.PartitionSize).Distinct().ToArray();
+            // The first pass reads the blocks of the selected documents' partitions, the second the
+            // rest; each pages from the beginning with its own keyset cursor.
             foreach(var pass in new[]{true,false})
             {
                 lastHolder=null;lastPart=0;
                 while(!admission.Stopped)
                 {
-                    var (loaded,nextHolder,nextPart)=await Read(request.IndexName,async s=>
-                    {
-                        // The front query is used only for the very first page of the first pass,
-                        // before any cursor exists.
-                        var front=pass&&lastHolder is null&&lastPart==0;
-                        await using var c=Command(s.Connection,s.Transaction,front?
-                            "with rows as materialized (select m.rowid rank,a.holder_uid,m.partition_id,m.token_uid,m.token_version,m.document_block,m.matching_documents,m.postings from search_engine_blob.maps m join search_engine_blob.access a on a.index_id=m.index_id and a.token=m.token and a.token_version=m.token_version and a.partition_id=m.partition_id where m.index_id=@i and m.partition_id<=@part and (m.partition_id<@part or (5679*m.rowid+@part) % 9973<@d) order by partition_id,rowid) select holder_uid,partition_id,token_uid,token_version,document_block,matching_documents,postings,rank from rows order by rank limit @limit":
-                            "with rows as materialized (select rowid rank,holder_uid,partition_id,token_uid,token_version,document_block,matching_documents,postings from search_engine_blob.maps m join search_engine_blob.access a on a.index_id=m.index_id and a.token=m.token and a.token_version=m.token_version and a.partition_id=m.partition_id where m.index_id=@i and (@h::uuid is null or a.holder_uid=@h::uuid) and (m.partition_id,(5679*m.rowid+m.partition_id+@d*@s) % 9973) > (@part,@d*@s)) select holder_uid,partition_id,token_uid,token_version,document_block,matching_documents,postings,rank from rows order by rank limit @limit",
-                            ("i",s.Head.Id),("h",(object?)lastHolder??DBNull.Value),("part",lastPart),("d",Math.Min(lastPart+1,DocumentBlockCount)),("s",Math.Clamp(ceiling/FileBlockBytes,1,3933L)),("limit",(long)SortWindowSize));
-                        var rows=0;long replaced=0,replacedBytes=0,materialized=0;
-                        await using var reader=await c.ExecuteReaderAsync(s.Cancellation);
-                        while(await reader.ReadAsync(s.Cancellation))
-                        {
-                            s.Reserve(144,nameof(WarmupWorkingSet));rows++;
-                            if(_cache.TryGetPosting(reader.GetInt64(3),reader.GetInt32(4),out var replaced_)){replaced++;replacedBytes+=replaced_.Bytes;}
-                            else materialized+=reader.GetInt64(6);
-                            // In the first pass the cursor moves one partition beyond the row
-                            // read, capped at DocumentBlockCount.
-                            lastHolder=reader.GetGuid(0);lastPart=Math.Min(reader.GetInt32(1)+(pass?1:0),DocumentBlockCount);
-                        }
-                        // An estimate of 96 bytes per posting plus 4096 is passed only when the
-                        // postings not already cached fit within RowsPerMapBlock. Otherwise null
-                        // is passed.
-                        var replacement=materialized<=RowsPerMapBlock;
-                        admission.Replace(replaced,replacedBytes,replacement?materialized*96L+4096L:null);
-                        return (rows,lastHolder,lastPart);
-                    },ct,nameof(WarmupWorkingSet));
+                    var (loaded,nextHolder,nextPart)=await Read(request.IndexName,s=>WarmAccessBlocksAsync(s,lastHolder,lastPart,partitions,pass,admission),ct,nameof(WarmupWorkingSet));
                     aclBlocks+=loaded;lastHolder=nextHolder;lastPart=nextPart;
                     // A page shorter than SortWindowSize means the pass is exhausted.
                     if(loaded<SortWindowSize)break;
@@ -130,40 +89,30 @@ cross join lateral (select case
             accessAdmitted=admission.AdmittedBytes;
             aclStopped=admission.Stopped;
         }
-        var warmed=0;var skipped=0;long scanned;bool scanStopped;
+        var counters=new WarmupCounters();long scanned;bool scanStopped;
         // The scan may use only what the access warmup left under the ceiling.
         using(var scanning=_cache.BeginWarmup(ceiling-accessAdmitted,ceiling))
         {
-            var sorted=selection.Item1.Order().ToArray();
-            // Sort-field blocks are pinned only when some documents were selected.
+            var sorted=selection.Ids.Order().ToArray();
+            // Posting blocks of the fields are read only when some documents were selected.
             if(sorted.Length!=0)
             {
-                foreach(var field in selection.Item2)
+                foreach(var field in selection.Fields)
                 {
                     if(scanning.Stopped)break;
-                    blocks+=await Read(request.IndexName,async s=>
-                    {
-                        var f=SortMetadata.Field(s.Head,field);
-                        await using var c=Command(s.Connection,s.Transaction,"select b.page_no from search_engine_blob.blocks b where b.index_id=@i and b.block_type=7 and (b.block_no between @f and @l or exists(select 1 from unnest(b.source_block_nos) n where n between @f and @l)) order by page_no");
-                        c.Parameters.Add(new NpgsqlParameter("i",s.Head.Id));c.Parameters.Add(new NpgsqlParameter("f",f.FirstBlockNumber));c.Parameters.Add(new NpgsqlParameter("l",f.LastBlockNumber));
-                        long n=0;await using var r=await c.ExecuteReaderAsync(s.Cancellation);
-                        while(await r.ReadAsync(s.Cancellation)){s.Reserve(8,nameof(WarmupWorkingSet));n++;await s.Pool.Pin(r.GetInt64(0),s.Cancellation);}return n;
-                    },ct,nameof(WarmupWorkingSet));
+                    blocks+=await Read(request.IndexName,s=>WarmFieldOrderAsync(s,field,sorted,scanning),ct,nameof(WarmupWorkingSet));
                 }
             }
-            // Batches follow demand order. A batch is counted as warmed in full even when part of
-            // it was skipped.
-            foreach(var batch in selection.Item1.Chunk(request.BatchSize))
+            // Batches follow the selection order; a batch over capacity is halved (WarmDocumentsAsync).
+            foreach(var batch in selection.Ids.Chunk(request.BatchSize))
             {
                 if(scanning.Stopped)break;
-                skipped+=await WarmIdentity(request.IndexName,batch,scanning,ct);
-                warmed+=batch.Length;
+                await WarmDocumentsAsync(request.IndexName,batch,scanning,counters,ct);
             }
             scanned=scanning.AdmittedBytes;scanStopped=scanning.Stopped;
         }
-        // The last two counts split the selection into documents at or above the demand threshold
-        // and the rest.
-        return new(true,selection.Item1.Length,warmed,blocks,aclBlocks,accessAdmitted+scanned,_cache.Statistics.Bytes,ceiling,aclStopped,scanStopped,skipped,selection.Item4,selection.Item1.Length-selection.Item4);
+        // The last two counts split the selection into demanded documents and the newest ones.
+        return new(true,selection.Ids.Length,counters.Warmed,blocks,aclBlocks,accessAdmitted+scanned,_cache.Statistics.Bytes,ceiling,aclStopped,scanStopped,counters.Skipped,selection.DemandCount,selection.Ids.Length-selection.DemandCount);
     }
     public async Task<PutDocumentsResponse> PutDocuments(PutDocumentsRequest request,CancellationToken cancellationToken=default)
     {
@@ -222,11 +171,11 @@ cross join lateral (select case
             // An index whose earlier flush failed is flushed before the next write. Its entry is
             // removed only after that flush returns.
             if(_failedFlush.ContainsKey(Name(name))){await FlushAsync(name,ct);_failedFlush.TryRemove(Name(name),out _);}
-            try{await WriteCore(name,puts,patches,deletes,ct,estimated,storedTimes);}
+            try{await WriteAsync(name,puts,patches,deletes,storedTimes,estimated,ct);}
             catch(PgBlobCapacityException e) when(e.Reason==PgBlobCapacityReason.PendingChanges)
             {
                 await FlushAsync(name,ct);
-                await WriteCore(name,puts,patches,deletes,ct,estimated,storedTimes);
+                await WriteAsync(name,puts,patches,deletes,storedTimes,estimated,ct);
             }
         }
         finally{_writers.Release();}
@@ -242,10 +191,10 @@ cross join lateral (select case
         await _maintenanceGate.WaitAsync(cancellationToken);
         try
         {
-            await FlushCore(indexName,cancellationToken);
+            await Flush(indexName,cancellationToken);
             // Access changes are flushed for at most 8 rounds, stopping early once a round reports
             // nothing more to do.
-            for(var round=0;round<8&&await FlushAccessCore(indexName,cancellationToken);round++){}
+            for(var round=0;round<8&&await FlushAccessAsync(indexName,cancellationToken);round++){}
             var changed=Interlocked.Read(ref _changesSinceAnalyze);
             if(changed>=_options.AnalyzeAfterChanges)
             {
@@ -260,5 +209,4 @@ cross join lateral (select case
         }
         finally{_maintenanceGate.Release();}
     }
-    private sealed partial record AccessAddress(Guid Holder,int Partition,long Version);
 }

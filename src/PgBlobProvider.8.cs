@@ -13,13 +13,6 @@ namespace Cyriren.SearchEngine.PgBlob;
 
 public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 {
-    private sealed partial record ResolvedProfile(
-        long Revision,
-        long Generation,
-        Guid[] Input,
-        Guid[] Documents,
-        Guid[] Effective,
-        int[] TokenIds);
     private sealed record ResolvedHolderIds(long Revision, Guid[] Input, int[] Ids)
     {
         /// <summary>
@@ -58,5 +51,4 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         int Chunk = 0,
         int MinDocument = 0,
         int MaxDocument = int.MaxValue);
-    private sealed partial record Visibility(Guid[] Holders, DocSet Documents, long Revision);
 }

@@ -111,9 +111,9 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         {
             var memory = _cache.Statistics;
             var read = Interlocked.Read(ref _read);
-            return new(memory.Hits, memory.Misses, memory.Entries, memory.Bytes,
+            return new(memory.Bytes, memory.Hits, memory.Misses, memory.Evictions,
                 Interlocked.Read(ref _sql), read, Interlocked.Read(ref _written), Interlocked.Read(ref _flushes),
-                memory.Evictions, Interlocked.Read(ref _queryCount), Interlocked.Read(ref _queryErrors),
+                memory.Peak, Interlocked.Read(ref _queryCount), Interlocked.Read(ref _queryErrors),
                 Interlocked.Read(ref _peakQueryBytes), Interlocked.Read(ref _activeQueryBytes),
                 Interlocked.Read(ref _canonicalProfiles), Interlocked.Read(ref _inputProfileHolders),
                 Interlocked.Read(ref _effectiveProfileHolders), Interlocked.Read(ref _documentProfileHolders),
@@ -129,7 +129,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
                 Interlocked.Read(ref _blockAclClasses), Interlocked.Read(ref _blockAclEvaluations),
                 Interlocked.Read(ref _blockAclCacheHits), Interlocked.Read(ref _demandPages),
                 Interlocked.Read(ref _demandCounts), Interlocked.Read(ref _demandWideCounts),
-                _demand.Statistics.Documents, _demand.Statistics.Entries, Interlocked.Read(ref _demandPersisted),
+                _demand.Statistics.Current, _demand.Statistics.Dropped, Interlocked.Read(ref _demandPersisted),
                 Interlocked.Read(ref _sortWindowHits), Interlocked.Read(ref _sortWindowRepairs),
                 Interlocked.Read(ref _sortWindowRevalidations), Interlocked.Read(ref _sortWindowRepairDocuments),
                 Interlocked.Read(ref _sortWindowRebuilds), _options.IncrementalSortWindows && _schemaReady);
@@ -346,7 +346,7 @@ where uid <> '00000000-0000-0000-0000-000000000000'::uuid group by holder,id/@si
                     try
                     {
                         var bindings = BlobCodec.DecodeBindings(blob, _options.MaximumBlobBytes);
-                        if (fields is not null) bindings = bindings.Select(b => b with { Fields = b.Fields.Where(fields.Contains).ToArray() }).ToArray();
+                        if (fields is not null) bindings = bindings.Where(b => fields.Contains(b.Field)).ToArray();
                         yield return (r.GetInt32(0), bindings);
                     }
                     finally { s.Release(cost); }
@@ -403,7 +403,7 @@ values(@i,@f,@p,@v,@min,@max,@blob,@chunk,@minDoc,@maxDoc)", ("i", head.Id), ("f
         if (_cache.Get<DocumentChanges>(key) is DocumentChanges cached && cached.Revision == s.Head.Revision) { s.Reserve(cached.Bytes, "Changes"); return s.Changes = cached; }
         // The load gate key includes the revision, so concurrent readers of one revision share a
         // single database load.
-        using (await CacheLoad(key + ":" + s.Head.Revision, s.Cancellation).ConfigureAwait(false))
+        using (await EnterCacheLoadAsync(key + ":" + s.Head.Revision, s.Cancellation).ConfigureAwait(false))
         {
             // Checked again under the gate because another reader may have filled the cache while
             // this one waited.
@@ -467,6 +467,9 @@ values(@i,@f,@p,@v,@min,@max,@blob,@chunk,@minDoc,@maxDoc)", ("i", head.Id), ("f
             if (HasHolder(holders, profile)) result.Add(document);
         }
         return result;
+
+        // The version is part of the key, as the warm-up (WarmAccessBlocksAsync) writes it.
+        string AccessKey(AccessAddress address) => $"{s.Head.Id}:access:{address.Holder:N}:{address.Partition}:{address.Version}";
     }
 
     private static bool HasHolder(Guid[] holders, HashSet<Guid> profile)

@@ -9,5 +9,5 @@ internal sealed record TokenBinding(int Field, int Token, HolderSet Holders)
     /// <summary>
     /// Wraps a raw holder array in a HolderSet.
     /// </summary>
-    public TokenBinding(int field, int token, Guid[] holders) : this(field, token, new(holders)) { }
+    public TokenBinding(int field, int token, Guid[] holders) : this(field, token, new HolderSet(holders)) { }
 }

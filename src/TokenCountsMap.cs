@@ -94,6 +94,9 @@ internal sealed class TokenCountsMap : IReadOnlyDictionary<int, int>
         }
     }
 
+    /// <summary>Adds one to the count of key, starting from zero.</summary>
+    public void Increment(int key) => this[key] = TryGetValue(key, out var value) ? value + 1 : 1;
+
     public bool ContainsKey(int key) => TryGetValue(key, out _);
 
     public bool TryAdd(int key, int value)
