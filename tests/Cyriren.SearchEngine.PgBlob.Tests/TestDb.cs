@@ -27,12 +27,26 @@ internal static class TestDb
         await command.ExecuteNonQueryAsync();
     }
 
-    public static async Task<T> ScalarAsync<T>(string connection, string sql)
+    public static async Task<T> ScalarAsync<T>(string connection, string sql, params (string Name, object Value)[] parameters)
     {
         await using var c = new NpgsqlConnection(connection);
         await c.OpenAsync();
         await using var command = new NpgsqlCommand(sql, c);
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
         return (T)(await command.ExecuteScalarAsync())!;
+    }
+
+    /// <summary>Rows of an index's table, e.g. its pending documents.</summary>
+    public static Task<long> RowsAsync(string table, string index) => ScalarAsync<long>(Connection,
+        $"select count(*) from search_engine_blob.{table} t join search_engine_blob.indexes i on i.id=t.index_id where i.name=@name", ("name", index));
+
+    /// <summary>A provider on the test database with a new index of the given fields.</summary>
+    public static async Task<(PgBlobProvider Provider, string Index)> IndexAsync(PgBlobOptions? options, params string[] fields)
+    {
+        var provider = new PgBlobProvider(Connection, options);
+        var index = NewIndexName();
+        await provider.CreateIndex(new() { IndexName = index, TokenNames = fields });
+        return (provider, index);
     }
 
     public static Token Text(string name, string value, params Guid[] holders) =>
