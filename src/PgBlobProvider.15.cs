@@ -55,8 +55,8 @@ cross join lateral (select case
 
         // The cache key uses the lowercased pattern before truncation, so two patterns sharing
         // their first 128 chars still get separate entries; the \0 separators keep field and
-        // pattern from running together.
-        string WeightsKey(int field) => $"weights\0{s.Head.Id}\0{field}\0{lower}";
+        // pattern from running together. The field revision makes a write to the field miss.
+        string WeightsKey(int field) => $"weights\0{s.Head.Id}\0{FieldRevision(s, field)}\0{field}\0{lower}";
     }
     #endregion
 }
