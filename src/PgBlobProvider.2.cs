@@ -222,6 +222,9 @@ with deleted as (
         var before = await MaintenanceState(name, cancellationToken);
         progress?.Invoke("Сбрасываю накопленные изменения токенов и прав ограниченными порциями…");
         await MaintainAsync(name, options, cancellationToken);
+        // Tokens that still lack their number lexemes (text_search_version 0 after the 8 → 9
+        // migration) get them here.
+        await BackfillNumberSearchCore(name, 1024, cancellationToken);
         if (!before.TermsReady)
         {
             progress?.Invoke("Строю отсутствующий индекс термов…");

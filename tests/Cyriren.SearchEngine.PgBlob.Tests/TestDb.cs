@@ -19,11 +19,12 @@ internal static class TestDb
         return new NpgsqlConnectionStringBuilder(Connection) { Database = name }.ToString();
     }
 
-    public static async Task ExecuteAsync(string connection, string sql)
+    public static async Task ExecuteAsync(string connection, string sql, params (string Name, object Value)[] parameters)
     {
         await using var c = new NpgsqlConnection(connection);
         await c.OpenAsync();
         await using var command = new NpgsqlCommand(sql, c);
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
         await command.ExecuteNonQueryAsync();
     }
 
