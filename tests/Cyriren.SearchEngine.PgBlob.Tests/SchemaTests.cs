@@ -57,5 +57,7 @@ update search_engine_blob.format set version=8;
         Assert.Contains("format", (await Refused("update search_engine_blob.format set version=9; insert into search_engine_blob.format values(9)")).Message);
         Assert.Contains("documents.has_parts", (await Refused("delete from search_engine_blob.format where ctid<>(select min(ctid) from search_engine_blob.format); alter table search_engine_blob.documents drop column has_parts")).Message);
         Assert.Contains("pgblob_shared_token_revision", (await Refused("alter table search_engine_blob.documents add column has_parts boolean not null default false; alter table search_engine_blob.tokens disable trigger pgblob_shared_token_revision")).Message);
+        Assert.Contains("search_engine_blob_tokens_text_pending", (await Refused("alter table search_engine_blob.tokens enable trigger pgblob_shared_token_revision; drop index search_engine_blob.search_engine_blob_tokens_text_pending")).Message);
+        Assert.Contains("generated", (await Refused("alter table search_engine_blob.tokens drop column text_search; alter table search_engine_blob.tokens add column text_search tsvector generated always as (to_tsvector('simple',coalesce(text_value,''))) stored")).Message);
     }
 }
