@@ -138,3 +138,24 @@ public sealed class ReadTests : IAsyncLifetime
         await Assert.ThrowsAsync<ArgumentException>(() => Count("n = "));
     }
 }
+
+/// <summary>More than 2048 candidates: the sort reads the token catalogue page by page (OrderedPageCore).</summary>
+public sealed class LargeSortTests
+{
+    [Fact]
+    public async Task LargeCandidateSetsSortThroughTheCatalogueWithTiesHighestIdFirst()
+    {
+        var (provider, index) = await IndexAsync(new() { PartitionDocuments = 512 }, "n");
+        await using var _ = provider;
+        await provider.PutDocuments(new() { IndexName = index, Documents = [.. Enumerable.Range(1, 2200).Select(i => Doc(new Guid(i, 0, 0, new byte[8]), Number("n", i % 300)))] });
+        await provider.FlushAsync(index);
+        foreach (var direction in new[] { SortDirection.Ascending, SortDirection.Descending })
+        {
+            var found = await provider.SearchDocuments(new() { IndexName = index, SortTokenName = "n", SortTokenField = TokenSortField.Number, SortTokenDirection = direction, StartIndex = 5, Count = 10 });
+            var ordered = direction == SortDirection.Ascending ? Enumerable.Range(1, 2200).OrderBy(i => i % 300) : Enumerable.Range(1, 2200).OrderByDescending(i => i % 300);
+            Assert.Equal(ordered.ThenByDescending(i => i).Skip(5).Take(10), found.Documents.Select(d => BitConverter.ToInt32(d.Id.ToByteArray())));
+        }
+        Assert.True(provider.Statistics.SortCatalogValues > 0);
+        Assert.Equal(0, provider.Statistics.SortProbeFallbacks);
+    }
+}
