@@ -61,17 +61,18 @@ public sealed partial class PgBlobProvider : Cyriren.SearchEngine.Api.ISearchEng
         var fields = (tokensToReturn ?? []).Select(n => FieldIndex(s, Name(n))).Where(f => f >= 0).ToHashSet();
         var scope = string.Join(',', fields.Order());
         var selected = new Dictionary<int, ProjectedDocument>();
-        var rows = new Dictionary<int, StoredDocument>();
+        var missing = new List<int>();
         foreach (var id in ids.Where(visible.Contains))
         {
             // A warmed document ("*" scope) holds every binding and serves any field set.
             var cached = _cache.Get<CachedDocument>(ProjectionCacheKey(s, scope, id)) ?? _cache.Get<CachedDocument>(ProjectionCacheKey(s, "*", id));
             if (cached?.Revision == s.Head.Revision) AddProjectedDocument(s, profile, fields, selected, scope, cached.Document);
-            else rows[id] = null!;
+            else missing.Add(id);
         }
-        if (rows.Count > 0)
+        if (missing.Count > 0)
         {
-            await using (var command = Command(s.Connection, s.Transaction, "select id,uid,updated,holders from search_engine_blob.documents where index_id=@i and id=any(@ids)", ("i", s.Head.Id), ("ids", rows.Keys.ToArray())))
+            var rows = new Dictionary<int, StoredDocument>();
+            await using (var command = Command(s.Connection, s.Transaction, "select id,uid,updated,holders from search_engine_blob.documents where index_id=@i and id=any(@ids)", ("i", s.Head.Id), ("ids", missing.ToArray())))
             await using (var reader = await command.ExecuteReaderAsync(s.Cancellation))
                 while (await reader.ReadAsync(s.Cancellation))
                 {
@@ -79,11 +80,11 @@ public sealed partial class PgBlobProvider : Cyriren.SearchEngine.Api.ISearchEng
                     s.Reserve(document.Bytes, nameof(Documents));
                     rows[document.Id] = document;
                 }
-            await foreach (var (id, bindings) in ReadMany(s, rows.Keys.Where(id => rows[id] is not null).ToArray(), fields))
+            await foreach (var (id, bindings) in ReadMany(s, rows.Keys.ToArray(), fields))
                 AddProjectedDocument(s, profile, fields, selected, scope, rows[id] with { Bindings = bindings }, true);
             // Documents without a binding of the requested fields still come back, with no tokens.
             foreach (var document in rows.Values)
-                if (document is not null && !selected.ContainsKey(document.Id)) AddProjectedDocument(s, profile, fields, selected, scope, document, true);
+                if (!selected.ContainsKey(document.Id)) AddProjectedDocument(s, profile, fields, selected, scope, document, true);
         }
         var values = await TokensAsync(s, selected.Values.SelectMany(d => d.Tokens), withTerms);
         return [.. ids.Where(selected.ContainsKey).Select(id => ProjectedDocumentInfo(selected, values, withTerms, id))];
