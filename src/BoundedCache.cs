@@ -251,6 +251,8 @@ internal sealed class DocSet
         }
         Dense();
         for (var i = 0; i < Math.Min(_words!.Length, other._words.Length); i++) _words[i] |= other._words[i];
+        // A larger other set may hold IDs past this capacity in the last shared word; they are cleared.
+        if (_capacity % 64 != 0 && _words.Length != 0) _words[^1] &= (1UL << (_capacity & 63)) - 1;
     }
 
     public void OrWords(int offset, ulong[] words)

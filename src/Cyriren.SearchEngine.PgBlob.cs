@@ -33,9 +33,9 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         if (request.Timeout is { } timeout)
         {
             // Rejects negative timeouts or ones too large for an int number of seconds; fractions
-            // are truncated, so 1.9 s becomes 1.
+            // are rounded up, at least to 1 s, since 0 would mean no timeout at all.
             if (timeout < TimeSpan.Zero || timeout.TotalSeconds > int.MaxValue) throw new ArgumentOutOfRangeException(nameof(request.Timeout));
-            command.CommandTimeout = unchecked((int)timeout.TotalSeconds);
+            command.CommandTimeout = Math.Max(1, unchecked((int)Math.Ceiling(timeout.TotalSeconds)));
         }
 
         object? value = await command.ExecuteScalarAsync(cancellationToken);

@@ -42,11 +42,11 @@ cross join lateral (select case
   when cardinality(@parts)>0 and not exists(
     select 1 from unnest(@parts) with ordinality p(term,n) where not exists(
       select 1 from search_engine_blob.terms t where t.index_id=@i and t.token=c.token
-        and (t.term=p.term or (d.dense and @lastlike and p.n=cardinality(@parts) and t.term like p.term || '%'))))
+        and (t.term=p.term or (@lastlike and p.n=cardinality(@parts) and t.term like p.term || '%'))))
     then (select sum(case when exists(select 1 from search_engine_blob.terms t where t.index_id=@i and t.token=c.token and t.term=p) then 2 else 1 end)::integer from unnest(@parts) p)
   end as weight) w where w.weight is not null
 """,
-        ("i", s.Head.Id), ("fields", missing.ToArray()), ("pattern", l), ("parts", exact), ("lastlike", parts.Length == exact.Length), ("last", exact.LastOrDefault() ?? l));
+        ("i", s.Head.Id), ("fields", missing.ToArray()), ("pattern", l), ("parts", exact), ("lastlike", exact.Length > 0 && Array.IndexOf(parts, parts[^1]) == parts.Length - 1), ("last", exact.LastOrDefault() ?? l));
         await using var r = await command.ExecuteReaderAsync(s.Cancellation);
         while (await r.ReadAsync(s.Cancellation)) { s.Reserve(48, "BatchTermWeights"); all[r.GetInt32(0)].Add(r.GetInt32(1), r.GetInt32(2)); }
         // Empty results are cached too, so a field with no matches is not queried again.

@@ -20,9 +20,9 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable
   // Single-word patterns get no parts, so the parts branch of the query never matches and only the
   // whole-pattern match applies. Words are cut to 128 chars and deduplicated.
   string[] parts=rawParts.Length<2?[]:[..rawParts.Select(p=>p.Length>128?p[..128]:p).Distinct()];
-  // The last word may match as a prefix only when no parts were lost to deduplication or splitting
-  // produced at least two words, so the positions still line up with the raw input.
-  bool lastWordPrefix=rawParts.Length==parts.Length;string pat=key.Length>128&&!string.IsNullOrWhiteSpace(key)?key[..128]:key;
+  // The last word may match as a prefix only when splitting produced at least two words and the
+  // last one stays last after deduplication, so the positions still line up with the raw input.
+  bool lastWordPrefix=parts.Length>0&&Array.IndexOf(rawParts,rawParts[^1])==rawParts.Length-1;string pat=key.Length>128&&!string.IsNullOrWhiteSpace(key)?key[..128]:key;
   if (s.Head.TermsReady) return await IndexedTermWeights(s,field,pat,parts,lastWordPrefix,cacheKey);
   await using NpgsqlCommand c=Command(s.Connection,s.Transaction,"""
 with density as materialized (
@@ -35,7 +35,7 @@ cross join lateral (select case
     then case when d.dense then 100 else 50 end
   when cardinality(@parts)>0 and not exists(
     select 1 from unnest(@parts) with ordinality p(term,n) where not exists(
-      select 1 from unnest(t.terms) term where term=p.term or (d.dense and @lastlike and p.n=cardinality(@parts) and term like p.term || '%')))
+      select 1 from unnest(t.terms) term where term=p.term or (@lastlike and p.n=cardinality(@parts) and term like p.term || '%')))
     then (select sum(case when p=any(t.terms) then 2 else 1 end)::integer from unnest(@parts) p)
   end as weight) w
 where t.index_id=@i and t.field=@f and w.weight is not null

@@ -175,7 +175,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         // A match set that comes back empty means no token of the field can match, so block
         // reading is skipped. For HasTokensQuery the field's tokens are not filtered.
         TokenSet? tokenIds = query is HasTokensQuery ? null : await MatchingTokens(s, field, query);
-        if (tokenIds != null && tokenIds.Count == 0) return result;
+        if (tokenIds != null && tokenIds.Count == 0) { s.Release(tokenIds.Bytes); return result; }
         var pending = await Pending(s);
         try
         {

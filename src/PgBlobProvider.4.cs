@@ -128,13 +128,13 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
     return await Read<GetIndexStateResponse>(request.IndexName, async s => {
       var (baseName, version) = IndexVersion(s.Head.Name);
       var heads = new List<IndexHead>();
-      await using (var command = Command(s.Connection, s.Transaction, "select id,name,fields,revision,generation,next_doc,next_token,partition_size from search_engine_blob.indexes\nwhere name=@name or left(name,length(@base)+1)=@base || '.'", ("name", s.Head.Name), ("base", baseName)))
+      await using (var command = Command(s.Connection, s.Transaction, "select id,name,fields,revision,generation,next_doc,next_token,partition_size from search_engine_blob.indexes\nwhere name=@name or name=@base or left(name,length(@base)+1)=@base || '.'", ("name", s.Head.Name), ("base", baseName)))
       await using (var reader = await command.ExecuteReaderAsync(s.Cancellation))
         while (await reader.ReadAsync(s.Cancellation)) {
           var name = reader.GetString(1);
           // Rows matched by the prefix are kept only if the suffix after the dot parses as an
-          // integer of at least 1; the current head is always kept.
-          if (name == s.Head.Name || int.TryParse(name[(baseName.Length + 1)..], out var candidate) && candidate >= 1) {
+          // integer of at least 1; the current head and the unsuffixed base (version 1) are always kept.
+          if (name == s.Head.Name || name == baseName || int.TryParse(name[(baseName.Length + 1)..], out var candidate) && candidate >= 1) {
             var fields = reader.GetFieldValue<string[]>(2);
             s.Reserve(192 + fields.Sum(field => 32 + field.Length * 2L), nameof(GetIndexState));
             heads.Add(new(reader.GetInt64(0), name, fields, reader.GetInt64(3), reader.GetInt64(4), reader.GetInt32(5), reader.GetInt32(6), reader.GetInt32(7), 0, false, 0, null, false, 0, 0));

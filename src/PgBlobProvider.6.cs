@@ -39,7 +39,7 @@ cross join lateral (select case
   when cardinality(@parts)>0 and not exists(
     select 1 from unnest(@parts) with ordinality p(term,n) where not exists(
       select 1 from search_engine_blob.terms t where t.index_id=@i and t.token=c.token
-        and (t.term=p.term or (d.dense and @lastlike and p.n=cardinality(@parts) and t.term like p.term || '%'))))
+        and (t.term=p.term or (@lastlike and p.n=cardinality(@parts) and t.term like p.term || '%'))))
     then (select sum(case when exists(select 1 from search_engine_blob.terms t where t.index_id=@i and t.token=c.token and t.term=p) then 2 else 1 end)::integer from unnest(@parts) p)
   end as weight) w where w.weight is not null
 """,("i",s.Head.Id),("f",field),("pattern",pattern),("parts",parts),("lastlike",lastLike),("last",parts.LastOrDefault()??pattern));

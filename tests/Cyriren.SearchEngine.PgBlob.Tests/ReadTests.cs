@@ -159,3 +159,17 @@ public sealed class LargeSortTests
         Assert.Equal(0, provider.Statistics.SortProbeFallbacks);
     }
 }
+
+public sealed class DocSetTests
+{
+    [Fact]
+    public void OrWithALargerSetKeepsToTheCapacity()
+    {
+        DocSet small = new(70), large = new(128);
+        foreach (var id in Enumerable.Range(0, 10)) small.Add(id);
+        foreach (var id in Enumerable.Range(60, 12)) large.Add(id);
+        small.Or(large);
+        Assert.Equal([.. Enumerable.Range(0, 10), .. Enumerable.Range(60, 10)], small.Ids());
+        Assert.Equal(20, small.Count);
+    }
+}

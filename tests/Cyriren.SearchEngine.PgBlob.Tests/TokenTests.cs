@@ -55,6 +55,7 @@ public sealed class TokenTests : IAsyncLifetime
     {
         Assert.Equal(["apple pie", "apricot jam"], await Search("ap"));
         Assert.Equal(["apricot jam"], await Search("apri"));
+        Assert.Equal(["apple pie"], await Search("apple pi"));
         Assert.Equal(["year 2024"], await Search("202"));
         Assert.Empty(await Search("ban"));
         Assert.Equal(["banana"], await Search("ban", [Alice]));

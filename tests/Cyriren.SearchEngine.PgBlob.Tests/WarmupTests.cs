@@ -59,6 +59,11 @@ public sealed class WarmupTests
             Assert.Equal(3, provider.Statistics.DemandBufferedDocuments);
             await provider.FlushDocumentDemandAsync();
             Assert.Equal(0, provider.Statistics.DemandBufferedDocuments);
+            const string lastSeen = "select max(d.last_seen) from search_engine_blob.document_demand d join search_engine_blob.indexes i on i.id=d.index_id where i.name=@name";
+            var seen = await ScalarAsync<DateTime>(Connection, lastSeen, ("name", index));
+            await provider.SearchDocuments(new() { IndexName = index, QueryExpression = "n = 7", Count = 10 });
+            await provider.FlushDocumentDemandAsync();
+            Assert.True(await ScalarAsync<DateTime>(Connection, lastSeen, ("name", index)) > seen);
         }
         Assert.Equal(3, await RowsAsync("document_demand", index));
         Assert.Equal(1, await ScalarAsync<long>(Connection, "select count(*) from search_engine_blob.document_demand d join search_engine_blob.indexes i on i.id=d.index_id where i.name=@name and d.last_seen=d.page_seen and d.page_seen>d.count_seen", ("name", index)));
