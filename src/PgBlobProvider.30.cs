@@ -1,7 +1,0 @@
-using Cyriren.SearchEngine.Api;
-
-namespace Cyriren.SearchEngine.PgBlob;
-
-public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
-{
-}
