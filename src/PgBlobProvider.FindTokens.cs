@@ -14,7 +14,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
   using var trace=s.Trace?.Measure(QueryStage.Aggregation);
   if(requests.Length==0)return Array.Empty<TokenInfo>();
   var profile=await ResolveAccessProfile(s,holders,true);
-  var visible=await SearchVisibileSet(s,profile);
+  var visible=await SearchVisibleSet(s,profile);
   var query=Query.Parse(filter);
   var docs=await EvaluateCore(s,query,profile,visible,0);
   var fields=requests.Select(r=>Array.IndexOf(s.Head.Fields,Name(r.TokenName))).Where(f=>f>=0).ToHashSet();

@@ -20,7 +20,7 @@ namespace Cyriren.SearchEngine.PgBlob;
 public sealed partial class PgBlobProvider : Cyriren.SearchEngine.Api.ISearchEngine, IAsyncDisposable
 {
     private async Task<int[]> PageAsync(ReadSession s, HashSet<Guid> profile, SearchDocumentsRequest request)
-    { var v = await SearchVisibileSet(s, profile); var r = await EvaluateCore(s, Query.Parse(request.QueryExpression), profile, v, 0); return request.SortTokenName is null ? r.Ids().Skip(request.StartIndex).Take(request.Count).ToArray() : await SortedDocumentsAsync(s, r, profile, request); }
+    { var v = await SearchVisibleSet(s, profile); var r = await EvaluateCore(s, Query.Parse(request.QueryExpression), profile, v, 0); return request.SortTokenName is null ? r.Ids().Skip(request.StartIndex).Take(request.Count).ToArray() : await SortedDocumentsAsync(s, r, profile, request); }
 
     private int[] DocumentPageIds(ReadSession session, DocumentPage page)
     {
@@ -57,7 +57,7 @@ public sealed partial class PgBlobProvider : Cyriren.SearchEngine.Api.ISearchEng
     /// </summary>
     private async Task<DocumentInfo[]> Documents(ReadSession s, int[] ids, HashSet<Guid> profile, string[]? tokensToReturn, bool withTerms)
     {
-        var visible = await SearchVisibileSet(s, profile);
+        var visible = await SearchVisibleSet(s, profile);
         var fields = (tokensToReturn ?? []).Select(n => FieldIndex(s, Name(n))).Where(f => f >= 0).ToHashSet();
         var scope = string.Join(',', fields.Order());
         var selected = new Dictionary<int, ProjectedDocument>();

@@ -336,7 +336,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         => Read(request.IndexName, async s =>
         {
             var profile = await ResolveAccessProfile(s, request.Holders);
-            var visible = await SearchVisibileSet(s, profile);
+            var visible = await SearchVisibleSet(s, profile);
             var query = Query.Parse(request.QueryExpression);
             var matches = await EvaluateCore(s, query, profile, visible);
             int count = matches.Count;

@@ -22,7 +22,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
     /// Resolves the set of document ids visible to a holder set at the session's head revision,
     /// served from cache, patched from visibility_changes, or rebuilt.
     /// </summary>
-    async Task<DocSet> SearchVisibileSet(ReadSession s, HashSet<Guid>? profile)
+    async Task<DocSet> SearchVisibleSet(ReadSession s, HashSet<Guid>? profile)
     {
         using var _ = s.Trace?.Measure(QueryStage.Visibility);
 
