@@ -154,7 +154,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
                 // merge below removes its row instead of storing it.
                 var deleted = documents.Count == 0;
                 var payload = deleted ? Array.Empty<byte>() : BlobCodec.EncodeAccess(AccessDocuments.FromSorted(documents.Ids().ToArray()));
-                Interlocked.Add(ref _written, (long)payload.Length);
+                Interlocked.Add(ref _written, payload.Length);
                 await importer.StartRowAsync(ct);
                 await importer.WriteAsync(key.Item1, NpgsqlDbType.Uuid, ct);
                 await importer.WriteAsync(key.Item2, NpgsqlDbType.Integer, ct);

@@ -9,7 +9,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
     /// </summary>
     async Task<int[]>OrderedTokens(TokensRequest request,ReadSession s,int field,TokenCountsMap counts){
         var orderColumn=SortColumn(request.SortField);var order=request.SortDirection==SortDirection.Ascending?"asc":"desc";var selected=new List<int>();
-        for(var offset=0;selected.Count<request.Count;offset=checked(offset+SortWindowSize)){var read=0;await using(var cmd=Command(s.Connection,s.Transaction,$"select id from search_engine_blob.tokens where index_id=@i and field=@f order by {orderColumn} {order},id offset @offset limit 512",("i",(object)s.Head.Id),("f",(object)field),("offset",(object)offset))){await using var r=await cmd.ExecuteReaderAsync(s.Cancellation);while(await r.ReadAsync(s.Cancellation)){read++;var i=r.GetInt32(0);if(counts.ContainsKey(i)){s.Reserve(8,"OrderedTokenValues");selected.Add(i);if(selected.Count==request.Count)return selected.ToArray();}}}
+        for(var offset=0;selected.Count<request.Count;offset=checked(offset+SortWindowSize)){var read=0;await using(var cmd=Command(s.Connection,s.Transaction,$"select id from search_engine_blob.tokens where index_id=@i and field=@f order by {orderColumn} {order},id offset @offset limit 512",("i",s.Head.Id),("f",field),("offset",offset))){await using var r=await cmd.ExecuteReaderAsync(s.Cancellation);while(await r.ReadAsync(s.Cancellation)){read++;var i=r.GetInt32(0);if(counts.ContainsKey(i)){s.Reserve(8,"OrderedTokenValues");selected.Add(i);if(selected.Count==request.Count)return selected.ToArray();}}}
         // A window shorter than SortWindowSize means the tokens are exhausted, so the loop ends
         // with fewer than requested.
         if(read<SortWindowSize)break;}return selected.ToArray();}
@@ -48,7 +48,7 @@ public sealed partial class PgBlobProvider:ISearchEngine,IAsyncDisposable{
         // access-ready head, and they are read as later result sets.
         await using var c=Command(s.Connection,s.Transaction,"select uid,id from search_engine_blob.holders where index_id=@i and uid=any(@holders);"
             +(s.Head.AccessReady&&canonicalize?"select distinct holder from search_engine_blob.access_blocks where index_id=@i and holder=any(@holders);\nselect distinct h.uid from search_engine_blob.access_pending a\n  cross join lateral unnest(a.holders) h(uid) join unnest(@holders) wanted(uid) on wanted.uid=h.uid\n  where a.index_id=@i;":""),
-            ("i",(object)s.Head.Id),("holders",(object)profile.ToArray()));
+            ("i",s.Head.Id),("holders",profile.ToArray()));
         await using var r=await c.ExecuteReaderAsync(s.Cancellation);var directHolders=new HashSet<Guid>();while(await r.ReadAsync(s.Cancellation)){s.Reserve(88,"Profile");profile.Ids.Add(r.GetInt32(1));directHolders.Add(r.GetGuid(0));}
         // input is set here, because a false canonicalize always takes the lookup branch.
         if(!canonicalize){var values=new ResolvedHolderIds(s.Head.Revision,input!,profile.Ids.ToArray());s.Reserve(values.Bytes,"Profile");_cache.SetVersioned($"{resolutionKey}:ids",values,values.Bytes,s.Head.Revision);}

@@ -117,14 +117,14 @@ namespace Cyriren.SearchEngine.PgBlob
             List<int> ordered = new List<int>(needed);
             SortedSet<int> group = new SortedSet<int>();
             object? current = null;
-            s.Reserve(((Int64)needed) *64, "OrderedPageCore");
+            s.Reserve(needed * 64L, "OrderedPageCore");
             // The scan limit grows with how sparse the candidates are among all documents. For
             // example, needed=100, NextDoc=1,000,000 and candidateCount=10,000 give
             // 100*1,000,000/10,000*2 = 20,000, which stays inside the 4,096..131,072 range.
-            int limit = (Int32)Math.Clamp((Int64)needed * s.Head.NextDoc / candidateCount * 2, 4096L, 131072L);
+            int limit = (int)Math.Clamp((long)needed * s.Head.NextDoc / candidateCount * 2, 4096L, 131072L);
             // This caps the rows examined per call. For example, NextDoc=1,000 and
             // candidateCount=50 give max(8192, min(2000, 400)) = 8192.
-            Int64 bound = Math.Max(8192L, Math.Min(s.Head.NextDoc * 2L, candidateCount * 8L));
+            long bound = Math.Max(8192L, Math.Min(s.Head.NextDoc * 2L, candidateCount * 8L));
             long rowsAtStart = s.SortRowsExamined;
             for (int offset = 0; offset < limit; offset += 256)
             {
@@ -144,7 +144,7 @@ namespace Cyriren.SearchEngine.PgBlob
                 {
                     s.Release(page.Bytes);
                     if (Finish()) return [.. ordered.Skip(request.StartIndex).Take(request.Count)];
-                    foreach (Int32 id in docs.IdsDescending()) if (!seen.Contains(id))
+                    foreach (int id in docs.IdsDescending()) if (!seen.Contains(id))
                         {
                             ordered.Add(id);
                             if (ordered.Count == needed) break;
@@ -153,31 +153,28 @@ namespace Cyriren.SearchEngine.PgBlob
                 }
                 // Each value token gets a heap that keeps the highest document ids seen for it, up
                 // to the needed count.
-                Dictionary<int, System.Collections.Generic.PriorityQueue<int, int>> wanted = docIds.ToDictionary(t => t, _ => new System.Collections.Generic.PriorityQueue<int, int>());
-                long reserved = (Int64)docIds.Count * 160;
+                Dictionary<int, PriorityQueue<int, int>> wanted = docIds.ToDictionary(t => t, _ => new PriorityQueue<int, int>());
+                long reserved = docIds.Count * 160L;
                 s.Reserve(reserved, "OrderedPageCore");
                 try
                 {
                     await foreach (PostingBlock block in Blocks(s, field, docIds.Min(), docIds.Max(), null, true))
                     {
-                        var access = new BlockAccess(s, block, profile);
-                        using var releaseAccess = access;
+                        using var access = new BlockAccess(s, block, profile);
                         // Rows are walked backwards, and the row bound is checked before each row
                         // is counted.
-                        for (Int32 index = block.Rows.Length - 1; index >= 0; index--)
+                        for (int index = block.Rows.Length - 1; index >= 0; index--)
                         {
-                            Posting steps = block.Rows[index];
+                            Posting posting = block.Rows[index];
                             if (s.SortRowsExamined - rowsAtStart >= bound) return null;
                             s.SortRowsExamined++;
                             // Documents with pending bindings are skipped here because the pending
                             // loop below evaluates them using their newer bindings.
-                            if (wanted.TryGetValue(steps.Token, out var heap) && (heap.Count < needed || steps.Document > heap.Peek()) && docs.Contains(steps.Document) && !seen.Contains(steps.Document) && !pending.ContainsKey(steps.Document) && access.Check(steps.Access)) Keep(heap, steps.Document);
+                            if (wanted.TryGetValue(posting.Token, out var heap) && (heap.Count < needed || posting.Document > heap.Peek()) && docs.Contains(posting.Document) && !seen.Contains(posting.Document) && !pending.ContainsKey(posting.Document) && access.Check(posting.Access)) Keep(heap, posting.Document);
                         }
                     }
-                    foreach (System.Collections.Generic.KeyValuePair<int, TokenBinding[]> pendingDocument in pending)
+                    foreach (var (document, bindings) in pending)
                     {
-                        Int32 document = pendingDocument.Key;
-                        TokenBinding[] bindings = pendingDocument.Value;
                         foreach (TokenBinding binding in bindings)
                         {
                             if (s.SortRowsExamined - rowsAtStart >= bound) return null;
@@ -192,7 +189,7 @@ namespace Cyriren.SearchEngine.PgBlob
                         if (current != null && !Equals(current, values[document]) && Finish())
                             return [.. ordered.Skip(request.StartIndex).Take(request.Count)];
                         current = values[document];
-                        foreach (Int32 id in wanted[document].UnorderedItems.Select(x => x.Element))
+                        foreach (int id in wanted[document].UnorderedItems.Select(x => x.Element))
                             if (!seen.Contains(id)) { group.Add(-id); if (group.Count > needed) group.Remove(group.Max); }
                     }
                     // If a full extra page added no results under sparse-sort conditions, the scan
@@ -200,7 +197,7 @@ namespace Cyriren.SearchEngine.PgBlob
                     if (offset >= 256 && needed <= SortWindowSize && BoundedSparseSort(s, candidateCount) && ordered.Count + group.Count <= before) return null;
                     // This projects the rows needed to fill the page from the rows used so far,
                     // and gives up when the projection exceeds the bound.
-                    if (offset >= 256 && (ordered.Count == 0 || (s.SortRowsExamined - rowsAtStart) * (Double)needed / ordered.Count > bound)) return null;
+                    if (offset >= 256 && (ordered.Count == 0 || (s.SortRowsExamined - rowsAtStart) * (double)needed / ordered.Count > bound)) return null;
                 }
                 finally
                 {
@@ -221,7 +218,7 @@ namespace Cyriren.SearchEngine.PgBlob
                 return ordered.Count >= needed;
             }
             // Keeps the needed highest document ids of one sort value.
-            void Keep(System.Collections.Generic.PriorityQueue<int, int> heap, int document)
+            void Keep(PriorityQueue<int, int> heap, int document)
             {
                 heap.Enqueue(document, document);
                 if (heap.Count > needed) heap.Dequeue();

@@ -158,16 +158,16 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         // operand over all visible documents.
         if (query is AndQuery and) { result.Or(visible); foreach (var q in and.Queries.OrderBy(PredicateCost))
         {
-            int before = result.Count; var before_ids = result;
+            int before = result.Count;
             DocSet candidates;
             if (q is HasTokensQuery && (before <= 64 || before <= s.Head.NextDoc / 4)) candidates = await FilterPostingCandidates(s, q, profile, result);
             else if (IsAtomic(q) && before <= 64) candidates = await FilterCandidates(s, q, profile, result);
             // An indexed predicate is treated as selective when its current
             // candidate set is at most a quarter of the index.
             else candidates = IsAtomic(q) && PredicateCost(q) > 0 && before <= s.Head.NextDoc / 4 ? await FilterPostingCandidates(s, q, profile, result) : await EvaluateCore(s, q, profile, visible, depth + 1);
-            before_ids.And(candidates); if (result.Count == 0) break; } return result; }
+            result.And(candidates); if (result.Count == 0) break; } return result; }
         // OR accumulates into the empty result set by union of each operand's matches.
-        if (query is OrQuery or2) { foreach (var q in or2.Queries) { var collected = result; collected.Or(await EvaluateCore(s, q, profile, visible, depth + 1)); } return result; }
+        if (query is OrQuery orQuery) { foreach (var q in orQuery.Queries) result.Or(await EvaluateCore(s, q, profile, visible, depth + 1)); return result; }
         query = ScalarStorage.Normalize(query);
         string tokenName = QueryField(query);
         int field = Array.IndexOf(s.Head.Fields, Name(tokenName));

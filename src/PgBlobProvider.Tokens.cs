@@ -57,7 +57,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable {
     // Each group becomes an OR of its expressions seeded with NOT-always, so an empty group
     // contributes false and the AND over all groups then matches nothing. An expression that does
     // not parse counts as always.
-    var query = (Query)Query.AllwaysQuery; foreach (var group in request.RankedQueryExpressionGroups)
+    Query query = Query.AllwaysQuery; foreach (var group in request.RankedQueryExpressionGroups)
     { Query any = new NotQuery(Query.AllwaysQuery); foreach (var rank in group.RankedQueryExpressions) any = new OrQuery(any, Query.Parse(rank.QueryExpression) ?? Query.AllwaysQuery); query = new AndQuery(query, any); }
     var response = await SearchDocuments(new() { IndexName = request.IndexName, Holders = request.Holders, QueryExpression = query.ToString(), SortTokenName = request.SortTokenName, SortTokenField = request.SortTokenField, SortTokenDirection = request.SortTokenDirection, StartIndex = request.StartIndex, Count = request.Count, TokensToReturn = request.TokensToReturn }, cancellationToken);
     // Only documents are returned; the rank of the matching expression is not carried into the

@@ -26,12 +26,12 @@ public sealed partial class PgBlobProvider
             + (lastHolder.HasValue ? " and (holder,partition)>(@holder,@part)" : "")
             + " order by holder,partition limit @take",
             [
-                ("i", (object)s.Head.Id),
-                ("holder", (object)(lastHolder ?? Guid.Empty)),
-                ("part", (object)lastPart),
-                ("take", (object)SortWindowSize),
-                ("partitions", (object)partitions),
-                ("priority", (object)priority)
+                ("i", s.Head.Id),
+                ("holder", lastHolder ?? Guid.Empty),
+                ("part", lastPart),
+                ("take", SortWindowSize),
+                ("partitions", partitions),
+                ("priority", priority)
             ]);
         await using var reader = await command.ExecuteReaderAsync(s.Cancellation);
         while (!admission.Stopped && await reader.ReadAsync(s.Cancellation))

@@ -243,7 +243,7 @@ where uid <> '00000000-0000-0000-0000-000000000000'::uuid group by holder,id/@si
             var blob = BlobCodec.EncodeAccess(AccessDocuments.FromSorted(partitionIds));
             Interlocked.Add(ref _written, blob.Length);
             await copy.StartRowAsync(ct).ConfigureAwait(false);
-            await copy.WriteAsync((long)head.Id, NpgsqlDbType.Bigint, ct).ConfigureAwait(false);
+            await copy.WriteAsync(head.Id, NpgsqlDbType.Bigint, ct).ConfigureAwait(false);
             await copy.WriteAsync(reader.GetGuid(0), NpgsqlDbType.Uuid, ct).ConfigureAwait(false);
             await copy.WriteAsync(reader.GetInt32(1), NpgsqlDbType.Integer, ct).ConfigureAwait(false);
             // Blocks are stamped with the next generation, matching the generation+1 that
