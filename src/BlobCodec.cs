@@ -38,7 +38,7 @@ internal static class BlobCodec
                 ids[i] = r.ReadInt32();
                 // Sparse IDs must be strictly increasing and below 1048576. That bound matches
                 // 16384 words of 64 bits, the bitmap form's maximum.
-                if (ids[i] is < 0 or >= 1048576 || i > 0 && ids[i] <= ids[i - 1])
+                if (ids[i] is < 0 or >= AccessDocuments.PartitionSize || i > 0 && ids[i] <= ids[i - 1])
                     throw new InvalidDataException("Invalid access document IDs.");
             }
             return new AccessDocuments(ids, null);

@@ -137,7 +137,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
             {
                 var key = (reader.GetGuid(0), reader.GetInt32(1));
                 var delta = work.deltas[key];
-                var documents = new DocSet(1048576, null);
+                var documents = new DocSet(AccessDocuments.PartitionSize, null);
                 if (!reader.IsDBNull(2))
                 {
                     BlobCodec.DecodeAccess(reader.GetFieldValue<byte[]>(2), _options.MaximumBlobBytes).Apply(documents, 0);

@@ -299,7 +299,7 @@ select case when @countDocs then (select count(*) from search_engine_blob.docume
     private async Task<int[]> ResolveDocumentIds(ReadSession s,Guid[] uids)
     {
         var ids=new List<int>();
-        foreach (var group in uids.Distinct().Chunk(10000))
+        foreach (var group in uids.Distinct().Chunk(_options.MaximumQueryItems))
         {
             var missing=new List<Guid>();
             foreach (var uid in group)
@@ -325,7 +325,7 @@ select case when @countDocs then (select count(*) from search_engine_blob.docume
             if (missing.Count==0)continue;
             var found=new HashSet<Guid>();
             // The temporary reservation allows 64 bytes for each uid queried in this chunk of up
-            // to 10000 distinct uids and is released once the chunk's rows are read.
+            // to MaximumQueryItems distinct uids and is released once the chunk's rows are read.
             var reservation=missing.Count*64L;
             s.Reserve(reservation,nameof(ResolveDocumentIds));
             using var cmd=Command(s.Connection,s.Transaction,"select uid,id from search_engine_blob.documents where index_id=@i and uid=any(@ids)",("i",s.Head.Id),("ids",missing.ToArray()));

@@ -229,7 +229,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         // the writing connection's COPY.
         await using var read = Command(source, snapshot, $@"with docs as materialized (select {docId} as id,uid,holders from search_engine_blob.documents where index_id=@i)
 select holder,id/@size as partition,array_agg(id%@size order by id) from docs cross join lateral unnest(holders) h(holder)
-where uid <> '00000000-0000-0000-0000-000000000000'::uuid group by holder,id/@size", ("i", head.Id), ("size", 1048576));
+where uid <> '00000000-0000-0000-0000-000000000000'::uuid group by holder,id/@size", ("i", head.Id), ("size", PgBlobOptions.DocumentPartitionSize));
         await using var reader = await read.ExecuteReaderAsync(ct).ConfigureAwait(false);
         Interlocked.Increment(ref _sql);
         await using var copy = await c.BeginBinaryImportAsync("COPY search_engine_blob.access_blocks(index_id,holder,partition,version,payload) FROM STDIN (FORMAT BINARY)", ct).ConfigureAwait(false);
