@@ -312,14 +312,14 @@ create temp table pgblob_write_parts(id int,field int,part int,payload bytea) on
                 await importer.WriteAsync(tokenIds[id], NpgsqlTypes.NpgsqlDbType.Integer, cancellationToken);
                 await importer.WriteAsync(id.Item1, NpgsqlTypes.NpgsqlDbType.Integer, cancellationToken);
                 await importer.WriteAsync(id.Item2, NpgsqlTypes.NpgsqlDbType.Bigint, cancellationToken);
-                await Nullable(importer, token.String, NpgsqlTypes.NpgsqlDbType.Text, cancellationToken);
-                await Nullable(importer, token.Int, NpgsqlTypes.NpgsqlDbType.Bigint, cancellationToken);
-                await Nullable(importer, token.Money, NpgsqlTypes.NpgsqlDbType.Numeric, cancellationToken);
+                await WriteNullableAsync(importer, token.String, NpgsqlTypes.NpgsqlDbType.Text, cancellationToken);
+                await WriteNullableAsync(importer, token.Int, NpgsqlTypes.NpgsqlDbType.Bigint, cancellationToken);
+                await WriteNullableAsync(importer, token.Money, NpgsqlTypes.NpgsqlDbType.Numeric, cancellationToken);
                 // Dates travel as invariant text with microsecond precision and are cast back to
                 // timestamp in the SQL.
-                await Nullable(importer, token.DateTime?.ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture), NpgsqlTypes.NpgsqlDbType.Text, cancellationToken);
-                await Nullable(importer, token.Guid, NpgsqlTypes.NpgsqlDbType.Uuid, cancellationToken);
-                await Nullable(importer, token.Text, NpgsqlTypes.NpgsqlDbType.Text, cancellationToken);
+                await WriteNullableAsync(importer, token.DateTime?.ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture), NpgsqlTypes.NpgsqlDbType.Text, cancellationToken);
+                await WriteNullableAsync(importer, token.Guid, NpgsqlTypes.NpgsqlDbType.Uuid, cancellationToken);
+                await WriteNullableAsync(importer, token.Text, NpgsqlTypes.NpgsqlDbType.Text, cancellationToken);
                 await importer.WriteAsync(token.Terms ?? [], NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Text, cancellationToken);
                 string[] extracted;
                 try

@@ -183,7 +183,7 @@ cross join lateral (select case
     /// <summary>
     /// A null value is written as a database null instead of a typed value.
     /// </summary>
-    private static async Task Nullable<T>(NpgsqlBinaryImporter copy,T value,NpgsqlDbType type,CancellationToken ct)
+    private static async Task WriteNullableAsync<T>(NpgsqlBinaryImporter copy,T value,NpgsqlDbType type,CancellationToken ct)
     {if(value is null)await copy.WriteNullAsync(ct);else await copy.WriteAsync(value,type,ct);}
     public async Task FlushAsync(string indexName,CancellationToken cancellationToken=default)
     {
