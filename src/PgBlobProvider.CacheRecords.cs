@@ -11,7 +11,7 @@ namespace Cyriren.SearchEngine.PgBlob;
 
 public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 {
-    private sealed partial record Visibility(Guid[] Holders, DocSet Documents, long Revision);
+    private sealed record Visibility(Guid[] Holders, DocSet Documents, long Revision);
 
     /// <summary>
     /// LegacyHolders defaults to null, so callers that omit it get null rather than an empty array.

@@ -14,7 +14,7 @@ namespace Cyriren.SearchEngine.PgBlob
 {
     public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
     {
-        private sealed partial record AccessAddress(Guid Holder, int Partition, long Version);
+        private sealed record AccessAddress(Guid Holder, int Partition, long Version);
 
         private sealed class AccessDelta
         {
@@ -181,7 +181,7 @@ namespace Cyriren.SearchEngine.PgBlob
             public DocSet Set() => new(Head.NextDoc, ReserveCounter);
         }
 
-        private sealed partial record ResolvedProfile(long Revision, long Generation, Guid[] Input,
+        private sealed record ResolvedProfile(long Revision, long Generation, Guid[] Input,
             Guid[] Documents, Guid[] Effective, int[] TokenIds)
         {
             /// <summary>

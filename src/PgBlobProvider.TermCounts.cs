@@ -4,7 +4,6 @@ using Npgsql;
 namespace Cyriren.SearchEngine.PgBlob;
 public sealed partial class PgBlobProvider : Api.ISearchEngine, IAsyncDisposable
 {
-    #region provider methods
     // batch weights return field->token->weight for the pattern, served from the cache where present. Dense fields match the whole pattern exactly instead of by prefix.
     private async Task<Dictionary<int, Dictionary<int, int>>> CountTermDocsAsync(ReadSession s, string pattern, IEnumerable<int> fields)
     {
@@ -58,5 +57,4 @@ cross join lateral (select case
         // pattern from running together. The field revision makes a write to the field miss.
         string WeightsKey(int field) => $"weights\0{s.Head.Id}\0{FieldRevision(s, field)}\0{field}\0{lower}";
     }
-    #endregion
 }
