@@ -3,10 +3,10 @@ using Cyriren.SearchEngine;
 
 namespace Cyriren.SearchEngine.PgBlob;
 
-/// <summary>Observed postings marked once for one binding, field, and document partition.</summary>
+/// <summary>The local document ids of one holder in one access partition.</summary>
 internal sealed record AccessDocuments(int[]? Ids, ulong[]? Words)
 {
-    /// <summary>Local local-document space represented by each partition.</summary>
+    /// <summary>Number of document ids that each access partition spans.</summary>
     public const int PartitionSize = 1 << 20;
     /// <summary>
     /// Estimated size: 80 bytes of overhead plus 4 per id and 8 per bitmap word.

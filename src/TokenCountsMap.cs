@@ -1,6 +1,6 @@
 namespace Cyriren.SearchEngine.PgBlob;
 
-/// <summary>Compact paged document→count map with memory accounting.</summary>
+/// <summary>Compact paged token→count map with memory accounting.</summary>
 internal sealed class TokenCountsMap : IReadOnlyDictionary<int, int>
 {
     private readonly Action<long>? _reserve;
