@@ -187,12 +187,12 @@ internal static class BlobCodec
         // payload has been read.
         if (!CryptographicOperations.FixedTimeEquals(checksum, SHA256.HashData(raw)))
             throw new InvalidDataException("PgBlob checksum mismatch.");
-        using var raws = new MemoryStream(raw, false);
-        using var it = new BinaryReader(raws);
-        var value = read(it);
+        using var payload = new MemoryStream(raw, false);
+        using var payloadReader = new BinaryReader(payload);
+        var value = read(payloadReader);
         // The typed reader must consume the whole payload; leftover bytes mean the header and the
         // payload disagree.
-        if (raws.Position != raws.Length) throw new InvalidDataException("Trailing PgBlob data.");
+        if (payload.Position != payload.Length) throw new InvalidDataException("Trailing PgBlob data.");
         return value;
     }
 

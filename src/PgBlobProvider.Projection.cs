@@ -20,7 +20,7 @@ namespace Cyriren.SearchEngine.PgBlob;
 public sealed partial class PgBlobProvider : Cyriren.SearchEngine.Api.ISearchEngine, IAsyncDisposable
 {
     private async Task<int[]> PageAsync(ReadSession s, HashSet<Guid> profile, SearchDocumentsRequest request)
-    { var v = await SearchVisibleSet(s, profile); var r = await EvaluateCore(s, Query.Parse(request.QueryExpression), profile, v, 0); return request.SortTokenName is null ? r.Ids().Skip(request.StartIndex).Take(request.Count).ToArray() : await SortedDocumentsAsync(s, r, profile, request); }
+    { var visible = await SearchVisibleSet(s, profile); var matches = await EvaluateCore(s, Query.Parse(request.QueryExpression), profile, visible, 0); return request.SortTokenName is null ? matches.Ids().Skip(request.StartIndex).Take(request.Count).ToArray() : await SortedDocumentsAsync(s, matches, profile, request); }
 
     private int[] DocumentPageIds(ReadSession session, DocumentPage page)
     {

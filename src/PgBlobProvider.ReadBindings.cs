@@ -122,13 +122,13 @@ order by id,field,part
                     s.Reserve(decodeBytes, "ReadBindings");
                     try
                     {
-                        foreach (var y in BlobCodec.DecodeBindings(payload, _options.MaximumBlobBytes))
-                            if (fields == null || fields.Contains(y.Field))
+                        foreach (var binding in BlobCodec.DecodeBindings(payload, _options.MaximumBlobBytes))
+                            if (fields == null || fields.Contains(binding.Field))
                             {
-                                var storedBytes = 80 + y.Holders.Bytes;
+                                var storedBytes = 80 + binding.Holders.Bytes;
                                 s.Reserve(storedBytes, "ReadBindings");
                                 retainedResult += storedBytes;
-                                retainedBindings.Add(y);
+                                retainedBindings.Add(binding);
                             }
                     }
                     finally { s.Release(decodeBytes); }

@@ -56,9 +56,9 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
 			// numbers.
 			await using (var source = await _source.OpenConnectionAsync(cancellationToken))
 			await using (var snapshot = await source.BeginTransactionAsync(IsolationLevel.RepeatableRead, cancellationToken))
-			await using (var has = Command(source, snapshot,
+			await using (var scan = Command(source, snapshot,
 				"with docs as materialized (\n  select id,row_number() over(order by id)::integer as new_id,bindings,has_parts from search_engine_blob.documents where index_id=@i\n)\nselect new_id,-1 as field,0 as part,bindings as payload from docs where not has_parts\nunion all\nselect d.new_id,p.field,p.part,p.payload from docs d join search_engine_blob.document_parts p on p.index_id=@i and p.id=d.id\norder by new_id,field,part", ("i", head.Id)))
-			await using (var reader = await has.ExecuteReaderAsync(cancellationToken))
+			await using (var reader = await scan.ExecuteReaderAsync(cancellationToken))
 			{
 				while (await reader.ReadAsync(cancellationToken))
 				{

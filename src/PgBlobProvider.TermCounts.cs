@@ -13,7 +13,7 @@ public sealed partial class PgBlobProvider : Api.ISearchEngine, IAsyncDisposable
         // Single-word patterns get an empty parts array, so the SQL's all-parts branch never fires
         // for them; each part is capped at 128 chars and duplicates are dropped.
         var exact = parts.Length < 2 ? [] : parts.Select(p => p.Length <= 128 ? p : p[..128]).Distinct().ToArray();
-        var l = lower.Length > 128 && !string.IsNullOrWhiteSpace(lower) ? lower[..128] : lower;
+        var pat = lower.Length > 128 && !string.IsNullOrWhiteSpace(lower) ? lower[..128] : lower;
         var all = new Dictionary<int, Dictionary<int, int>>();
         var missing = new List<int>();
         foreach (var f in fields)
@@ -45,7 +45,7 @@ cross join lateral (select case
     then (select sum(case when exists(select 1 from search_engine_blob.terms t where t.index_id=@i and t.token=c.token and t.term=p) then 2 else 1 end)::integer from unnest(@parts) p)
   end as weight) w where w.weight is not null
 """,
-        ("i", s.Head.Id), ("fields", missing.ToArray()), ("pattern", l), ("parts", exact), ("lastlike", exact.Length > 0 && Array.IndexOf(parts, parts[^1]) == parts.Length - 1), ("last", exact.LastOrDefault() ?? l));
+        ("i", s.Head.Id), ("fields", missing.ToArray()), ("pattern", pat), ("parts", exact), ("lastlike", exact.Length > 0 && Array.IndexOf(parts, parts[^1]) == parts.Length - 1), ("last", exact.LastOrDefault() ?? pat));
         await using var r = await command.ExecuteReaderAsync(s.Cancellation);
         while (await r.ReadAsync(s.Cancellation)) { s.Reserve(48, "BatchTermWeights"); all[r.GetInt32(0)].Add(r.GetInt32(1), r.GetInt32(2)); }
         // Empty results are cached too, so a field with no matches is not queried again.
