@@ -160,7 +160,7 @@ from search_engine_blob.indexes i where i.name=@name
     /// </summary>
     private static long PendingBytes(Dictionary<int, TokenBinding[]> pending)
         => 128 + pending.Sum(p => 64 + p.Value.Sum(b => 64 + b.Holders.Bytes));
-    private async Task Maintain()
+    private async Task MaintenanceLoop()
     {
         using var timer = new PeriodicTimer(_options.MaintenanceInterval);
         try

@@ -99,7 +99,7 @@ public sealed partial class PgBlobProvider : ISearchEngine, IAsyncDisposable
         // QueryMemoryBytes; 1 GiB with 64 MiB workspaces allows at most 16.
         _queries = new((int)Math.Min(_options.ConcurrentQueries, _options.QueryMemoryBytes / _options.QueryWorkspaceBytes));
         // Read-only providers start no maintenance or statistics loops.
-        _maintenance = _options.ReadOnly ? Task.CompletedTask : Maintain();
+        _maintenance = _options.ReadOnly ? Task.CompletedTask : MaintenanceLoop();
         _statisticsLoop = !_options.ReadOnly && (_options.CollectStatistics && _options.PersistStatistics ||
             _options.TrackDocumentDemand) ? PersistStatistics() : Task.CompletedTask;
     }
